@@ -26,6 +26,8 @@ namespace CSharp_PdbCreator
                 if(args[2].ElementAt(0) == 'D')
                     debugMode = true;
 
+            // PDFsharp finds no Windows fonts on Linux; its fallback resolver serves where 'Courier New' is missing.
+            PdfSharp.Fonts.GlobalFontSettings.FallbackFontResolver = new PdfSharp.Snippets.Font.FailsafeFontResolver();
             // A false result means an exception was caught and its message already printed.
             if (!testCreateImageDocument(args[0], args[1], debugMode))
             {
