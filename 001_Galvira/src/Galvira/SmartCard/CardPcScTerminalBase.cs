@@ -406,11 +406,11 @@ namespace Galvira.SmartCard
                 aGetResponseAPDU =
                     GetResponse(cClassByte, Math.Min(iBytesProvided, iLengthLeft));
 
-                if (aGetResponseAPDU.Lr > 0)
+                if (aGetResponseAPDU.DataLength > 0)
                 {
                     // Append response data returned by GET RESPONSE command
                     aResponseAPDU.AppendData(aGetResponseAPDU.GetData());
-                    iLengthLeft -= aGetResponseAPDU.Lr;
+                    iLengthLeft -= aGetResponseAPDU.DataLength;
                 }
 
                 // The next request size comes from this chunk's SW2. It only matters while SW1
@@ -492,7 +492,7 @@ namespace Galvira.SmartCard
 
             // A plain 9000 with no data means the card has nothing pending. The expected bytes are
             // asked for explicitly with the caller's Le.
-            if (aResponseAPDU.SW == 0x9000 && aResponseAPDU.Lr == 0)
+            if (aResponseAPDU.SW == 0x9000 && aResponseAPDU.DataLength == 0)
             {
                 aResponseAPDU = GetResponse(aCommandAPDU.CLA, aCommandAPDU.Le);
 
@@ -500,7 +500,7 @@ namespace Galvira.SmartCard
                     aResponseAPDU = ResendWithLength(aFirstCommandAPDU, aResponseAPDU.SW2);
             }
 
-            else if (aResponseAPDU.SW1 == 0x61 && aResponseAPDU.Lr == 0)
+            else if (aResponseAPDU.SW1 == 0x61 && aResponseAPDU.DataLength == 0)
             {
                 // The T0 reports how many bytes are expected to be received via GET RESPONSE.
                 aResponseAPDU = GetResponse(0, Math.Min((int) aResponseAPDU.SW2, aCommandAPDU.Le));
@@ -532,7 +532,7 @@ namespace Galvira.SmartCard
             else if (aResponseAPDU.SW1 == 0x61)
             {
                 // The T0 reports how many bytes are expected to be received via GET RESPONSE.
-                if (aResponseAPDU.Lr == 0)
+                if (aResponseAPDU.DataLength == 0)
                 {
                     // Chaining is only needed when the card sent no data along with 61xx.
                     // Otherwise the first response is returned as it is.

@@ -212,7 +212,7 @@ namespace Galvira.SmartCard
 
       // A 61xx or 9Fxx status says SW2 bytes are waiting; they are fetched only once, so a further
       // 61xx is returned as is.
-      if ( ( aResponse.SW1 == 0x61 || aResponse.SW1 == 0x9F ) && ( aResponse.Lr == 0 ) )
+      if ( ( aResponse.SW1 == 0x61 || aResponse.SW1 == 0x9F ) && ( aResponse.DataLength == 0 ) )
       {
         CardCommandAPDU aGetResponseCommand = new CardCommandAPDU( cla, 0xC0, 0, 0, aResponse.SW2 );
         aResponse = SendCommand( aGetResponseCommand );

@@ -500,8 +500,8 @@ namespace Galvira.SmartCard
                     LogHelper.WriteLine("Adding reader " + rdr + " to registry");
                     CardTerminalConfig ctConfig= new CardTerminalConfig(rdr);
                     CardPcScConfig vendorConfig= new CardPcScConfig(rdr);
-                    // This is stored as "PC_SC", which LoadRegistry keeps unchanged.
-                    ctConfig.ClassName= "PC_SC";
+                    // Stored as the PC/SC driver class, so Create can make it and Type reads PCSC.
+                    ctConfig.ClassName= CardTerminalConfig.PCSCCARDTERMINALCLASSNAME;
                     // The default vendor configuration is stored as XML and written back raw by
                     // SaveRegistry.
                     ctConfig.Config= vendorConfig.Save();

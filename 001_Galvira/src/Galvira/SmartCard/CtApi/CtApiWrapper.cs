@@ -21,7 +21,7 @@ namespace Galvira.SmartCard.CtApi {
     }
 
     private FileVersionInfo m_dllVersionInfo;
-    private CtApiLibrary m_nativeMethods;
+    private CtApiInvoker m_nativeMethods;
     private ushort m_cardTerminalNumber;
     private ushort m_ctApiPort;
     private bool m_isInitialized;
@@ -119,7 +119,7 @@ namespace Galvira.SmartCard.CtApi {
 
       // Construction fails with an exception if the driver or its entry points cannot be bound, so
       // an existing instance always holds native methods until it is disposed.
-      m_nativeMethods = new CtApiLibrary(sCtApiDll,
+      m_nativeMethods = new CtApiInvoker(sCtApiDll,
         sCtInitProcName, sCtDataProcName, sCtCloseProcName);
     }
 

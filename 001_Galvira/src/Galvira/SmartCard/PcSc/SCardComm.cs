@@ -1588,9 +1588,9 @@ namespace Galvira.SmartCard.PcSc
 			byte[] vbDataPart = new byte[19 + vbData.Length];
 			vbDataPart[0] = bTimeOut;
 			vbDataPart[1] = bTimeOut2;
-			vbDataPart[2] = aPinBlock.BlockBMFormatStringType();
-			vbDataPart[3] = aPinBlock.BlockBMJustificationOfPinData();
-			vbDataPart[4] = aPinBlock.BlockBMPinBlockStringSize();
+			vbDataPart[2] = aPinBlock.GetPinFormatByte();
+			vbDataPart[3] = aPinBlock.GetLengthInfoByte();
+			vbDataPart[4] = aPinBlock.GetCharOffsetByte();
 			// NbCharMax and NbCharMin are truncated to one byte each.
 			vbDataPart[5] = (byte) aPinBlock.NbCharMax;
 			vbDataPart[6] = (byte) aPinBlock.NbCharMin;
@@ -1648,9 +1648,9 @@ namespace Galvira.SmartCard.PcSc
 			byte[] vbDataPart = new byte[24 + vbData.Length];
 			vbDataPart[0] = bTimeOut;
 			vbDataPart[1] = bTimeOut2;
-			vbDataPart[2] = aPinBlock.BlockBMFormatStringType();
-			vbDataPart[3] = aPinBlock.BlockBMJustificationOfPinData();
-			vbDataPart[4] = aPinBlock.BlockBMPinBlockStringSize();
+			vbDataPart[2] = aPinBlock.GetPinFormatByte();
+			vbDataPart[3] = aPinBlock.GetLengthInfoByte();
+			vbDataPart[4] = aPinBlock.GetCharOffsetByte();
 			vbDataPart[5] = bInsertionOffsetOld;
 			vbDataPart[6] = bInsertionOffsetNew;
 			vbDataPart[7] = (byte) aPinBlock.NbCharMax;

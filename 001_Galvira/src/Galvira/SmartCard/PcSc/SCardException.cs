@@ -32,7 +32,7 @@ namespace Galvira.SmartCard.PcSc
 		/// Every path throws, so this never returns normally; it turns any non-success status into
 		/// an exception.
 		/// </summary>
-		internal static void ThrowForStatusCode(uint nErrorCode)
+		internal static void ThrowExceptionFor(uint nErrorCode)
 		{
 			SCardResponseCode nResponseCode;
 

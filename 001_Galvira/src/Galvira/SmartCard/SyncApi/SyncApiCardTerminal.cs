@@ -12,7 +12,7 @@ namespace Galvira.SmartCard.SyncApi
 		/// ctor
 		/// </summary>
 		/// <param name="aSlot">cardReader's slot</param>
-		public SyncApiCardTerminal(CardTerminalSlot aSlot) : base(aSlot)
+		public SyncApiCardTerminal(CardTerminalSlot aSlot) : base(aSlot.CardTerminalName)
 		{
 		}
 
