@@ -25,6 +25,13 @@ namespace Tests
                 Insert(sCard);
         }
 
+        /// <summary>A card file shipped with the example.</summary>
+        public static string ShippedCard(string sName)
+        {
+            string sDir = Path.GetDirectoryName(typeof(VirtualReader).Assembly.Location);
+            return File.ReadAllText(Path.Combine(sDir, "../../../../examples/CardExample/cards", sName));
+        }
+
         public void Insert(string sCard)
         {
             File.WriteAllText(CardFile, sCard);

@@ -63,7 +63,7 @@ namespace SmartCardAPI.CardModule.EMV
             {
                 // The contactless directory is tried first, then the contact directory. Whichever
                 // answers first supplies the FCI.
-                _fci = SelectSystemEnvironment(CardHex.ToByteArray("2PAY.SYS.DDF01"));
+                _fci = SelectSystemEnvironment(System.Text.Encoding.ASCII.GetBytes("2PAY.SYS.DDF01"));
             }
             #endregion
 
@@ -73,7 +73,7 @@ namespace SmartCardAPI.CardModule.EMV
 
             if (_fci == null)
             {
-                _fci = SelectSystemEnvironment(CardHex.ToByteArray("1PAY.SYS.DDF01"));
+                _fci = SelectSystemEnvironment(System.Text.Encoding.ASCII.GetBytes("1PAY.SYS.DDF01"));
             }
 
 

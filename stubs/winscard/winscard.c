@@ -277,7 +277,13 @@ static int StorageCommand(const uint8_t *a, int lc, const uint8_t *d, int le, ui
 		if (block > 255) return Answer(out, NULL, 0, 0x6A82);
 		if (Sector(block) != card.authSector) return Answer(out, NULL, 0, 0x6982);
 		if (lc != 16) return Answer(out, NULL, 0, 0x6700);
-		memcpy(card.blocks[block], d, 16); card.isValue[block] = 0;
+		memcpy(card.blocks[block], d, 16);
+		/* a block written in value format (value, ~value, value, address, ~address, ...) is a value block */
+		card.isValue[block] = 1;
+		for (int i = 0; i < 4; i++)
+			if (d[i] != d[8 + i] || (d[i] ^ d[4 + i]) != 0xFF) card.isValue[block] = 0;
+		if (d[12] != d[14] || d[13] != d[15] || (d[12] ^ d[13]) != 0xFF) card.isValue[block] = 0;
+		card.values[block] = (int32_t) (d[0] | (d[1] << 8) | (d[2] << 16) | ((uint32_t) d[3] << 24));
 		return Answer(out, NULL, 0, 0x9000);
 	case 0xC2: {   /* A1 08 80 01 <block> 81 04 <amount, little endian> */
 		if (lc != 11 || d[0] != 0xA1 || d[2] != 0x80 || d[5] != 0x81) return Answer(out, NULL, 0, 0x6A80);

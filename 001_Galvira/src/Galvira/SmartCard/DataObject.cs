@@ -412,6 +412,14 @@ namespace Galvira.SmartCard
 		/// <summary>
 		/// Only a constructed object has children to search; a primitive throws.
 		/// </summary>
+		/// <summary>
+		/// Finds a direct child object with the tag.
+		/// </summary>
+		public CardDataObject Find(int nTag)
+		{
+			return Find(nTag, false);
+		}
+
 		public CardDataObject Find(int nTag, bool fRecurse)
 		{
 			if (!this.IsConstructed)
@@ -621,6 +629,14 @@ namespace Galvira.SmartCard
 		/// Depth-first, in list order: a matching item is returned before its own children are
 		/// searched; null if nothing matches.
 		/// </summary>
+		/// <summary>
+		/// Finds an object of the list with the tag, without searching nested lists.
+		/// </summary>
+		public CardDataObject Find(int nTag)
+		{
+			return Find(nTag, false);
+		}
+
 		public CardDataObject Find(int nTag, bool fRecurse)
 		{
 			foreach (CardDataObject dob in this.tItems) {
