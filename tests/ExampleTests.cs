@@ -27,5 +27,11 @@ namespace Tests
             Assert.Contains("Read: 640000009BFFFFFF6400000005FA05FA", sOut);
             Assert.Contains("ValueDecrement: OK", sOut);
         }
+    
+        [Fact]
+        public void PinModeVerifiesThePinTypedOnThePad()
+        {
+            Assert.Contains("VERIFY: SW 9000 Command correct.", RunExample("pin.txt", "pin"));
+        }
     }
 }

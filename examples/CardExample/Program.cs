@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Windows.Forms;
 using Galvira.SmartCard;
 using SmartCardAPI.CardModule.ELVITO;
 using SmartCardAPI.CardModule.EMV;
@@ -10,14 +11,15 @@ namespace CardExample
     /// Waits for a card in a PC/SC reader and reads it with the EMV or the ELVITO card module:
     ///   CardExample emv
     ///   CardExample elvito &lt;block&gt;
+    /// or has its PIN verified: CardExample pin
     /// </summary>
     internal class Program
     {
         private static int Main(string[] args)
         {
-            if (args.Length < 1 || (args[0] != "emv" && !(args[0] == "elvito" && args.Length > 1)))
+            if (args.Length < 1 || (args[0] != "emv" && args[0] != "pin" && !(args[0] == "elvito" && args.Length > 1)))
             {
-                Console.WriteLine("Usage: CardExample emv | elvito <block>");
+                Console.WriteLine("Usage: CardExample emv | elvito <block> | pin");
                 return 2;
             }
 
@@ -45,6 +47,8 @@ namespace CardExample
                 {
                     if (args[0] == "emv")
                         ReadEmv(aHandle);
+                    else if (args[0] == "pin")
+                        VerifyPin(aHandle);
                     else
                         ReadElvito(aHandle, int.Parse(args[1]));
                 }
@@ -84,6 +88,30 @@ namespace CardExample
             Report("Write", aCard.Write(nBlock, vbValue));
             Report("Read", aCard.Read(nBlock, 16));
             Report("ValueDecrement", aCard.ValueDecrement(nBlock, 1));
+        }
+
+        private static void VerifyPin(CardHandle aHandle)
+        {
+            // An alphanumeric PIN: the PIN box's filter of digits is a hidden string (see README).
+            CardPinControl aPinControl = new CardPinControl(
+                new CardCommandAPDU(0x00, 0x20, 0x00, 0x80, CardHex.ToByteArray("FFFFFFFFFFFFFFFF")), CardPinEncoding.Ascii, 0);
+            CardDialogsForm aDialogs = new CardDialogsForm();
+            CardResponseAPDU aResponse = null;
+            if (aHandle.Slot.IsClass2)
+            {
+                Console.WriteLine("Enter the PIN on the reader's PIN pad.");
+                aResponse = aHandle.Slot.SendVerifyCommand(null, aDialogs, aPinControl, "PIN", "Enter your PIN on the reader's PIN pad.");
+            }
+            else
+            {
+                string sPin;
+                if (aDialogs.EnterPin(null, aPinControl, "PIN", "Enter your PIN.", aHandle.Slot.CardTerminalName, out sPin) == DialogResult.OK)
+                    aResponse = aHandle.SendCommand(aPinControl.BuildCardCommandAPDU(sPin));
+            }
+            if (aResponse == null)
+                Console.WriteLine("PIN entry cancelled.");
+            else
+                Console.WriteLine("VERIFY: SW " + CardHex.FromWord(aResponse.SW) + " " + CardISO7816.StringifyStatusWord(aResponse.SW));
         }
 
         private static void Report(string sStep, bool fResult)

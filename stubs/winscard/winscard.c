@@ -61,7 +61,7 @@ typedef struct { int tag; Bytes value; } DataObject;
 
 /* the card as loaded from its file, with what changes while it runs */
 static struct {
-	char path[1024]; ino_t ino; time_t mtime; long gen;
+	char path[1024]; ino_t ino; struct timespec mtime; long gen;
 	Bytes atr; int protocol;
 	Df dfs[16]; int nDfs; Record recs[128]; int nRecs; Ef efs[16]; int nEfs;
 	DataObject dos[16]; int nDos;
@@ -105,7 +105,7 @@ static void LoadCard(const char *path, struct stat *st)
 	memset(&card, 0, sizeof card);
 	card.gen = gen + 1;
 	snprintf(card.path, sizeof card.path, "%s", path);
-	card.ino = st->st_ino; card.mtime = st->st_mtime;
+	card.ino = st->st_ino; card.mtime = st->st_mtim;
 	card.protocol = 2; card.curDf = -1; card.curEf = -1; card.authSector = -1;
 	if (!f) return;
 	while (fgets(line, sizeof line, f)) {
@@ -179,7 +179,7 @@ static int CardPresent(void)
 	const char *path = getenv("WINSCARD_CARD");
 	struct stat st;
 	if (!path || stat(path, &st) != 0) { card.path[0] = 0; return 0; }
-	if (strcmp(path, card.path) || st.st_ino != card.ino || st.st_mtime != card.mtime)
+	if (strcmp(path, card.path) || st.st_ino != card.ino || st.st_mtim.tv_sec != card.mtime.tv_sec || st.st_mtim.tv_nsec != card.mtime.tv_nsec)
 		LoadCard(path, &st);
 	return 1;
 }
@@ -452,7 +452,9 @@ static void PutPin(uint8_t *data, int base, const char *digits, uint8_t format, 
 {
 	int n = (int) strlen(digits), pos = (format >> 3) & 0x0F, bits = (block >> 4) & 0x0F;
 	int bitPos = (format & 0x80) ? pos * 8 : pos;
+	int max = ((format & 0x03) == 0x02 ? 1 : 2) * (block & 0x0F);   /* what the PIN block holds */
 	uint8_t *p = data + base;
+	if (max > 0 && n > max) n = max;
 	if ((format & 0x03) == 0x02)
 		for (int i = 0; i < n; i++) p[bitPos / 8 + i] = (uint8_t) digits[i];
 	else
