@@ -410,9 +410,6 @@ namespace Galvira.SmartCard
 		}
 
 		/// <summary>
-		/// Only a constructed object has children to search; a primitive throws.
-		/// </summary>
-		/// <summary>
 		/// Finds a direct child object with the tag.
 		/// </summary>
 		public CardDataObject Find(int nTag)
@@ -420,6 +417,9 @@ namespace Galvira.SmartCard
 			return Find(nTag, false);
 		}
 
+		/// <summary>
+		/// Only a constructed object has children to search; a primitive throws.
+		/// </summary>
 		public CardDataObject Find(int nTag, bool fRecurse)
 		{
 			if (!this.IsConstructed)
@@ -626,10 +626,6 @@ namespace Galvira.SmartCard
 		}
 
 		/// <summary>
-		/// Depth-first, in list order: a matching item is returned before its own children are
-		/// searched; null if nothing matches.
-		/// </summary>
-		/// <summary>
 		/// Finds an object of the list with the tag, without searching nested lists.
 		/// </summary>
 		public CardDataObject Find(int nTag)
@@ -637,6 +633,10 @@ namespace Galvira.SmartCard
 			return Find(nTag, false);
 		}
 
+		/// <summary>
+		/// Depth-first, in list order: a matching item is returned before its own children are
+		/// searched; null if nothing matches.
+		/// </summary>
 		public CardDataObject Find(int nTag, bool fRecurse)
 		{
 			foreach (CardDataObject dob in this.tItems) {
