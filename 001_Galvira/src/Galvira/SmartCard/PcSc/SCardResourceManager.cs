@@ -108,7 +108,6 @@ namespace Galvira.SmartCard.PcSc
 				NativeMethods.SCardReleaseContext(nContext);
 				nContext = IntPtr.Zero;
 			}
-			GC.SuppressFinalize(this);
 		}
 	}
 }
