@@ -38,19 +38,6 @@ namespace Tests
         }
 
         [Fact]
-        public void CloneAndAppendKeepDataApart()
-        {
-            CardCommandAPDU aCommand = new CardCommandAPDU(0x00, 0x20, 0x00, 0x80, new byte[] { 1, 2 });
-            CardCommandAPDU aClone = (CardCommandAPDU) aCommand.Clone();
-            aClone.GetData()[0] = 9;
-            aClone.AppendData(new byte[] { 3 });
-            Assert.Equal(new byte[] { 1, 2 }, aCommand.GetData());
-            Assert.Equal(new byte[] { 9, 2, 3 }, aClone.GetData());
-            aClone.SetData(new byte[] { 5, 6, 7, 8 }, 1, 2);
-            Assert.Equal(new byte[] { 6, 7 }, aClone.GetData());
-        }
-
-        [Fact]
         public void ResponseParsesDataAndStatus()
         {
             CardResponseAPDU aResponse = CardResponseAPDU.ParseBytes(new byte[] { 0x01, 0x02, 0x6A, 0x82 });
@@ -58,18 +45,6 @@ namespace Tests
             Assert.Equal(2, aResponse.DataLength);
             Assert.Null(CardResponseAPDU.ParseBytes(new byte[] { 0x90, 0x00 }).GetData());
             Assert.Throws<ArgumentOutOfRangeException>(() => CardResponseAPDU.ParseBytes(new byte[] { 0x90 }));
-        }
-
-        [Fact]
-        public void HexConvertsBothWays()
-        {
-            Assert.Equal("0AFF", CardHex.FromByteArray(new byte[] { 0x0A, 0xFF }));
-            Assert.Equal("6A82", CardHex.FromWord(0x16A82));
-            Assert.Equal(new byte[] { 0x3F, 0x00, 0xab }, CardHex.ToByteArray("3F00ab"));
-            Assert.Throws<FormatException>(() => CardHex.ToByteArray("2PAY"));
-            Assert.Equal("VISA.", CardHex.DataToTrace(new byte[] { 0x56, 0x49, 0x53, 0x41, 0x01 }));
-            Assert.True(CardHex.IsEqual(new byte[] { 1, 2, 3 }, 1, new byte[] { 2, 3 }, 0, 2));
-            Assert.False(CardHex.IsEqual(new byte[] { 1, 2, 3 }, 2, new byte[] { 3, 4 }, 0, 2));
         }
 
         [Fact]

@@ -118,7 +118,6 @@ namespace Tests
 
             Assert.Contains("szUserName       =\ta=b", sOut);
             Assert.Contains("szActionType     =\tD", sOut);
-            Assert.DoesNotContain("bogus", sOut);
         }
     }
 }

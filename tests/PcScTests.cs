@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using Galvira.SmartCard;
 using Galvira.SmartCard.PcSc;
+using Galvira.SmartCard.SyncApi;
 using Xunit;
 
 namespace Tests
@@ -204,6 +205,17 @@ namespace Tests
                     CardResponseAPDU aResponse = aCard.SendCommandEx(new CardCommandAPDU(0x00, 0xA4, 0x04, 0x00, CardHex.ToByteArray("A000000003")));
                     Assert.Equal("6F0784054130303033", CardHex.FromByteArray(aResponse.GetData()));
                 }
+            }
+        }
+
+        [Fact]
+        public void SyncApiTerminalAnswersWithoutReachingTheCard()
+        {
+            using (VirtualReader aReader = new VirtualReader(Card("T1")))
+            using (SyncApiCardTerminal aTerminal = new SyncApiCardTerminal(aReader.Start()))
+            {
+                Assert.Equal(0x6D00, aTerminal.SendCommand(0, new CardCommandAPDU(0x00, 0x84, 0, 0, 8)).SW);
+                Assert.Equal(0x6700, aTerminal.SendCommand(0, new CardCommandAPDU(0x00, 0xB0, 0, 0, 65536)).SW);
             }
         }
     }

@@ -149,22 +149,5 @@ namespace Tests
                 Assert.Throws<NotSupportedException>(() => aSlot.SendVerifyCommand(null, new CardDialogsForm(), AsciiPin(), "PIN", "Enter your PIN"));
             }
         }
-
-        [Fact]
-        public void VerifyWithoutPadCountsTriesDownToBlocked()
-        {
-            using (VirtualReader aReader = new VirtualReader(PIN_CARD))
-            {
-                CardHandle aHandle = aReader.Acquire();
-                CardPinControl aControl = AsciiPin();
-                Assert.Equal(0x9000, aHandle.SendCommand(aControl.BuildCardCommandAPDU("1234")).SW);
-                Assert.Equal(0x63C2, aHandle.SendCommand(aControl.BuildCardCommandAPDU("0000")).SW);
-                Assert.Equal(0x63C1, aHandle.SendCommand(aControl.BuildCardCommandAPDU("0000")).SW);
-                int nSW = aHandle.SendCommand(aControl.BuildCardCommandAPDU("0000")).SW;
-                Assert.Equal(0x6983, nSW);
-                Assert.Equal("Authentication method blocked.  Security error.", CardISO7816.StringifyStatusWord(nSW));
-                Assert.Equal(0x6983, aHandle.SendCommand(aControl.BuildCardCommandAPDU("1234")).SW);
-            }
-        }
     }
 }

@@ -41,6 +41,7 @@ typedef intptr_t HANDLE;
 #define E_SHARING_VIOLATION      0x8010000Bu
 #define E_NO_SMARTCARD           0x8010000Cu
 #define E_PROTO_MISMATCH         0x8010000Fu
+#define E_INVALID_VALUE          0x80100011u
 #define E_UNSUPPORTED_FEATURE    0x80100022u
 #define E_NO_READERS_AVAILABLE   0x8010002Eu
 #define W_REMOVED_CARD           0x80100069u
@@ -252,8 +253,9 @@ static int StorageCommand(const uint8_t *a, int lc, const uint8_t *d, int le, ui
 		if (lc != 5 || d[0] != 0x01) return Answer(out, NULL, 0, 0x6A80);
 		int blk = (d[1] << 8) | d[2], type = d[3], slot = d[4], s = Sector(blk);
 		static const uint8_t transport[6] = {0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF};
-		const uint8_t *key = card.hasKeys[s] ? card.keys[s][type == 0x61] : transport;
 		card.authSector = -1;
+		if (blk > 255) return Answer(out, NULL, 0, 0x6A82);
+		const uint8_t *key = card.hasKeys[s] ? card.keys[s][type == 0x61] : transport;
 		if ((type != 0x60 && type != 0x61) || slot >= 32 || !readerKeyLoaded[slot] || memcmp(readerKeys[slot], key, 6))
 			return Answer(out, NULL, 0, 0x6300);
 		card.authSector = s;
@@ -303,7 +305,7 @@ static Record *FindRecord(int owner, int sfi, int ef, int num)
 {
 	for (int i = 0; i < card.nRecs; i++) {
 		Record *r = &card.recs[i];
-		if (r->num == num && (ef >= 0 ? r->ef == ef : (r->ef < 0 && r->owner == owner && r->sfi == sfi)))
+		if (r->num == num && (ef >= 0 ? r->ef == ef : (r->sfi == sfi && (r->ef >= 0 || r->owner == owner))))
 			return r;
 	}
 	return NULL;
@@ -596,6 +598,7 @@ DWORD SCardGetStatusChange(HANDLE context, DWORD timeout, ReaderState *states, D
 DWORD SCardConnect(HANDLE context, const char *reader, DWORD share, DWORD preferred, HANDLE *card_, DWORD *active)
 {
 	(void) context;
+	if (share < 1 || share > 3) return E_INVALID_VALUE;
 	if (!*ReaderName() || strcmp(reader, ReaderName())) return E_UNKNOWN_READER;
 	if (!CardPresent()) return W_REMOVED_CARD;
 	if (!(preferred & (DWORD) card.protocol)) return E_PROTO_MISMATCH;
@@ -616,6 +619,7 @@ DWORD SCardReconnect(HANDLE h, DWORD share, DWORD preferred, DWORD init, DWORD *
 {
 	Handle *p = GetHandle(h);
 	if (!p) return E_INVALID_HANDLE;
+	if (share < 1 || share > 3) return E_INVALID_VALUE;
 	if (!CardValid(p)) return W_REMOVED_CARD;
 	if (!(preferred & (DWORD) card.protocol)) return E_PROTO_MISMATCH;
 	p->exclusive = share == 1;

@@ -373,7 +373,7 @@ public DialogResult			Notify							(	IWin32Window	iOwner,
 	{
 	case MessageBoxIcon.Error:
 
-		vnType				=	2;
+		vnType				=	0;
 		break;
 
 	case MessageBoxIcon.Exclamation:
@@ -383,7 +383,7 @@ public DialogResult			Notify							(	IWin32Window	iOwner,
 
 	case MessageBoxIcon.Information:
 
-		vnType				=	0;
+		vnType				=	2;
 		break;
 	}
 

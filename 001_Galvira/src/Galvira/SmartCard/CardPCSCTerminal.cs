@@ -18,7 +18,7 @@ namespace Galvira.SmartCard
         private bool m_fInTransaction = false;
         private PcSc.SCardResourceManager m_aCardResourceManager;
         private CardPcScTerminalBase m_aCardComm = null;
-        private PcSc.SCardAccessMode m_eAccessMode;
+        private PcSc.SCardAccessMode m_eAccessMode = PcSc.SCardAccessMode.Shared;
         private bool m_fIsReadPropertiesDone = false;
         ///
         /// <summary>
