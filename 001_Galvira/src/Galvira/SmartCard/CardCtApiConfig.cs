@@ -30,21 +30,18 @@ namespace Galvira.SmartCard
 		public string CtApiDll
 		{
 			get { return m_sCtApiDll; }
-			set { m_sCtApiDll = value; }
 		}
 
 		/// <summary>The port number passed to CT_init.</summary>
 		public int CtApiPort
 		{
 			get { return m_nCtApiPort; }
-			set { m_nCtApiPort = value; }
 		}
 
 		/// <summary>The logical card terminal number passed to CT_init.</summary>
 		public int CtApiCTN
 		{
 			get { return m_nCtApiCTN; }
-			set { m_nCtApiCTN = value; }
 		}
 
 		/// <summary>The entry point of CT_init, or null for the default.</summary>

@@ -30,14 +30,12 @@ namespace Galvira.SmartCard
 		public string ReaderName
 		{
 			get { return m_sReaderName; }
-			set { m_sReaderName = value; }
 		}
 
 		/// <summary>Whether the reader properties are read when the terminal starts.</summary>
 		public bool ReadProperties
 		{
 			get { return m_fReadProperties; }
-			set { m_fReadProperties = value; }
 		}
 
 		/// <summary>
