@@ -103,6 +103,20 @@ namespace Tests
         }
 
         [Fact]
+        public void MissingLocalFileOrResultsFileNameFailsWithoutCrashing()
+        {
+            string sOut = Run(Parms("U", Path.Combine(m_sDir, "nothere.txt"), "secret"));
+
+            Assert.Contains("Upload Error", sOut);
+            Assert.StartsWith("FAILURE", Results());
+
+            sOut = Run("szActionType=U|szInFileName=" + Path.Combine(m_sDir, "nothere.txt"));
+
+            Assert.Contains("ArgumentException", sOut);
+            Assert.DoesNotContain("Unhandled", sOut);
+        }
+
+        [Fact]
         public void MissingRemoteFileAppendsFailure()
         {
             string sOut = Run(Parms("D", "nothere.txt", "secret"));

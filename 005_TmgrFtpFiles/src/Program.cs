@@ -12,9 +12,12 @@ namespace TmgrFtpFiles
             // IndexOutOfRangeException before anything is written to the results file.
             string parmFile = args[0];
             ReadParmFile theParmFile = new ReadParmFile();
-            // The bool result is ignored, so an unreadable parameter file leaves every setting as
-            // "" and the run still goes on to transfer and report.
-            theParmFile.getParmValues(parmFile);
+            // An unreadable parameter file names no results file, so the run stops with its error.
+            if (theParmFile.getParmValues(parmFile) == false)
+            {
+                Console.WriteLine(theParmFile.errorMsg);
+                return;
+            }
             if (theParmFile.DiagnosticMode == "Y")
             {
                 theParmFile.printMembers();
@@ -55,7 +58,7 @@ namespace TmgrFtpFiles
                 theFile.Flush();
                 theFile.Close();
             }
-            catch (IOException e)
+            catch (Exception e)
             {
                 Console.WriteLine(e);
             }
@@ -67,45 +70,46 @@ namespace TmgrFtpFiles
             string szInFileName,
             string szSubDirectory)
         {
-
-            // create the conditions for this upload request.
-            FileInfo fileInfo = new FileInfo(szInFileName);
-            // The remote name keeps only the local file's name, without its directory; an empty
-            // szSubDirectory yields "//" in the path.
-            FtpWebRequest request = (FtpWebRequest)WebRequest.Create(new Uri("ftp://" + szURL + "/" + szSubDirectory + "/" + fileInfo.Name));
-
-            request.Credentials = new NetworkCredential(szUserName, szPassword);
-            request.KeepAlive = false;
-            request.Method = WebRequestMethods.Ftp.UploadFile;
-            request.UseBinary = true;
-            // ContentLength is set from the local file size before anything is sent, so the
-            // request declares the whole length up front.
-            request.ContentLength = fileInfo.Length;
-
-            // transfer the remote file.
-            int buffLength = 2048;  // 2048 byte buffer.
-            byte[] buff = new byte[buffLength];
-            int contentLen;
-
-            FileStream fs = fileInfo.OpenRead();
             try
             {
-                // Stream to which the file to be upload is written
-                Stream strm = request.GetRequestStream();
-                // The copy runs 2048 bytes at a time until Read returns 0; a 5000-byte file goes
-                // out as 2048, 2048 and 904.
-                contentLen = fs.Read(buff, 0, buffLength);
+                // create the conditions for this upload request.
+                FileInfo fileInfo = new FileInfo(szInFileName);
+                // The remote name keeps only the local file's name, without its directory; an empty
+                // szSubDirectory yields "//" in the path.
+                FtpWebRequest request = (FtpWebRequest)WebRequest.Create(new Uri("ftp://" + szURL + "/" + szSubDirectory + "/" + fileInfo.Name));
 
-                while (contentLen != 0)
+                request.Credentials = new NetworkCredential(szUserName, szPassword);
+                request.KeepAlive = false;
+                request.Method = WebRequestMethods.Ftp.UploadFile;
+                request.UseBinary = true;
+                // ContentLength is set from the local file size before anything is sent, so the
+                // request declares the whole length up front.
+                request.ContentLength = fileInfo.Length;
+
+                // transfer the remote file.
+                int buffLength = 2048;  // 2048 byte buffer.
+                byte[] buff = new byte[buffLength];
+                int contentLen;
+
+                // Stream to which the file to be upload is written; both streams close on a failure too.
+                using (FileStream fs = fileInfo.OpenRead())
+                using (Stream strm = request.GetRequestStream())
                 {
-                    strm.Write(buff, 0, contentLen);
+                    // The copy runs 2048 bytes at a time until Read returns 0; a 5000-byte file goes
+                    // out as 2048, 2048 and 904.
                     contentLen = fs.Read(buff, 0, buffLength);
-                }
 
-                // Closing the request stream ends the upload; the server's reply is never fetched
-                // with GetResponse here.
-                strm.Close();
-                fs.Close();
+                    while (contentLen != 0)
+                    {
+                        strm.Write(buff, 0, contentLen);
+                        contentLen = fs.Read(buff, 0, buffLength);
+                    }
+
+                    // Closing the request stream ends the upload; the server's reply is never fetched
+                    // with GetResponse here.
+                    strm.Close();
+                    fs.Close();
+                }
 
                 return true;
             }
@@ -126,9 +130,6 @@ namespace TmgrFtpFiles
         {
             try
             {
-                // Create FileStream to write to the file
-                FileStream outputStream = new FileStream(szDownloadFile, FileMode.Create);
-
                 // Create the request with network credentials
                 FtpWebRequest theRequest = (FtpWebRequest)WebRequest.Create(new Uri("ftp://" + szURL + "/" + szSubDirectory + "/" + szInFileName));
                 theRequest.Method = WebRequestMethods.Ftp.DownloadFile;
@@ -137,6 +138,9 @@ namespace TmgrFtpFiles
 
                 // Create a response for download that resides on the server
                 FtpWebResponse response = (FtpWebResponse)theRequest.GetResponse();
+
+                // Create FileStream to write to the file, once the server has the file to send
+                FileStream outputStream = new FileStream(szDownloadFile, FileMode.Create);
 
                 // Get the stream to read the remote file from.
                 Stream responseStream = response.GetResponseStream();
