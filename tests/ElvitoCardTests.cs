@@ -89,7 +89,7 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("ACS ACR122 Contactless Reader", false)]
+        [InlineData("ACS ACR122 Contactless Reader", true)]
         [InlineData("IST CR20 Contact Reader", true)]
         [InlineData("RFID Contact Reader", true)]
         [InlineData("LTR Contact Reader", true)]

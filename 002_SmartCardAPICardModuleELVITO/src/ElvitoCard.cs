@@ -28,7 +28,7 @@ namespace SmartCardAPI.CardModule.ELVITO
         /// <summary>
         /// Card status word
         /// </summary>
-        private static int cardSW = 0x00;
+        private int cardSW = 0x00;
 
         /// <summary>
         /// Sector number of the authenticated card

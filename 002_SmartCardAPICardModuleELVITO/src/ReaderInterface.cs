@@ -24,7 +24,7 @@ namespace SmartCardAPI.CardModule.ELVITO
             {
                 if (readerNameUpper.Contains("CONTACTLESS"))
                 {
-                    isContactless = false;
+                    isContactless = true;
                 }
                 else if (readerNameUpper.Contains("IST") && readerNameUpper.Contains("CR20"))
                 {
