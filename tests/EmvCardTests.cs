@@ -47,6 +47,23 @@ namespace Tests
         }
 
         [Fact]
+        public void DirectoryThatCannotBeReadFallsBackToTheKnownApplications()
+        {
+            string sApplication = "df A0000000031010 6F098407A0000000031010\ngpo 770A82021C00940410010200\n" + RECORDS;
+            // a directory FCI with a two-byte length (a body of 128 bytes), then one whose SFI holds no record
+            string sLongFci = "6F8180840E315041592E5359532E4444463031A56E8801015F2D02656E5064" + new string('4', 200);
+            string sShortFci = "6F1A840E315041592E5359532E4444463031A5088801015F2D02656E";
+            foreach (string sFci in new[] { sLongFci, sShortFci })
+                using (VirtualReader aReader = new VirtualReader("atr 3B6800000073C84000009000\nprotocol T1\n" +
+                    "df 315041592E5359532E4444463031 " + sFci + "\n" + sApplication))
+                {
+                    EmvCard aCard = new EmvCard(aReader.Acquire());
+                    Assert.True(aCard.IsEMV);
+                    Assert.Equal("VISA/CREDIT/DEBIT", aCard.CardName);
+                }
+        }
+
+        [Fact]
         public void LocatorEntryWithLowBitsStopsReading()
         {
             string sCard = "atr 3B6800000073C84000009000\nprotocol T1\n" +

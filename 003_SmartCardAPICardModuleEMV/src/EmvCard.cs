@@ -82,14 +82,15 @@ namespace SmartCardAPI.CardModule.EMV
             {
 
                 // The length check only holds when the FCI uses a one-byte length, that is, a body
-                // under 128 bytes.
+                // under 128 bytes; a directory FCI that fails it is not read, and the known
+                // applications are tried instead.
                 if (_fci[0] != 0x6F || _fci[1] != _fci.Length - 2)
                     _fci = null;
 
 
                 int smallesPriorityIndicator = -1;
-                CardDataObject primitiveDataObject = CardDataObject.Parse(_fci);
-                if (primitiveDataObject.IsConstructed)
+                CardDataObject primitiveDataObject = _fci == null ? null : CardDataObject.Parse(_fci);
+                if (primitiveDataObject != null && primitiveDataObject.IsConstructed)
                 {
                     CardDataObject dfName = primitiveDataObject.List.Find(0x84);
                     if (dfName != null)
@@ -136,10 +137,10 @@ namespace SmartCardAPI.CardModule.EMV
 
 
                             CardResponseAPDU readRecordResponse = _cardHandle.SendCommand(c);
-                            bool r = readRecordResponse.IsSuccessful;
+                            bool r = readRecordResponse.IsSuccessful && readRecordResponse.GetData() != null;
 
-                            CardDataObject dataObject = CardDataObject.Parse(readRecordResponse.GetData());
-                            if (dataObject.Tag == 0x70)
+                            CardDataObject dataObject = r ? CardDataObject.Parse(readRecordResponse.GetData()) : null;
+                            if (dataObject != null && dataObject.Tag == 0x70)
                             {
                                 if (dataObject.IsConstructed)
                                 {
