@@ -116,6 +116,29 @@ namespace Tests
         }
 
         [Fact]
+        public void TraceWritesTheTerminalsStepsOnceTurnedOn()
+        {
+            System.IO.StringWriter aLog = new System.IO.StringWriter();
+            System.Diagnostics.TextWriterTraceListener aListener = new System.Diagnostics.TextWriterTraceListener(aLog);
+            System.Diagnostics.Trace.Listeners.Add(aListener);
+            try
+            {
+                using (VirtualReader aReader = new VirtualReader(Card("T1")))
+                {
+                    CardHandle aHandle = aReader.Acquire();
+                    LogHelper.SetTrace(true);
+                    aHandle.SendCommand(new CardCommandAPDU(0x00, 0x84, 0, 0, 8));
+                }
+            }
+            finally
+            {
+                LogHelper.SetTrace(false);
+                System.Diagnostics.Trace.Listeners.Remove(aListener);
+            }
+            Assert.Contains("InternalSendCommand::SendCommand::Done", aLog.ToString());
+        }
+
+        [Fact]
         public void RemovedCardInvalidatesTheHandle()
         {
             using (VirtualReader aReader = new VirtualReader(Card("T1")))

@@ -15,8 +15,9 @@ namespace Tests
         public void EncodesPinsInEachEncoding()
         {
             Assert.Equal("1234", CardHex.FromByteArray(CardPinControl.EncodePin(CardPinEncoding.BCD, "1234")));
-            Assert.Equal("1230", CardHex.FromByteArray(CardPinControl.EncodePin(CardPinEncoding.BCD, "123")));
+            Assert.Equal("123F", CardHex.FromByteArray(CardPinControl.EncodePin(CardPinEncoding.BCD, "123")));
             Assert.Equal("241234FFFFFFFFFF", CardHex.FromByteArray(CardPinControl.EncodePin(CardPinEncoding.Format2PinBlock, "1234")));
+            Assert.Equal("2512345FFFFFFFFF", CardHex.FromByteArray(CardPinControl.EncodePin(CardPinEncoding.Format2PinBlock, "12345")));
             Assert.Equal("61620A", CardHex.FromByteArray(CardPinControl.EncodePin(CardPinEncoding.Ascii, "ab\n")));
             Assert.Equal("010203", CardHex.FromByteArray(CardPinControl.EncodePin(CardPinEncoding.Binary, "123")));
             Assert.Null(CardPinControl.EncodePin(CardPinEncoding.EMVCo, "1234"));

@@ -50,17 +50,27 @@ namespace Tests
         }
 
         [Fact]
-        public void NotifyClosesItselfAfterTheTimeout()
+        public void NotifyClosesItselfAfterTheTimeoutAndTheFormDisposes()
         {
             Stopwatch aWatch = Stopwatch.StartNew();
+            int nIcon = -1;
+            bool fDisposed = false;
             DialogResult nResult = OnUiThread(() =>
             {
                 CardDialogsForm aForm = new CardDialogsForm();
                 aForm.NotificationTimeout = 1;
-                return aForm.Notify(null, MessageBoxIcon.Information, "Heading", "Prompt");
+                DialogResult n = aForm.Notify(null, MessageBoxIcon.Information, "Heading", "Prompt");
+                object aIcons = typeof(CardDialogsForm).GetField("dz_headingIconPanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(aForm);
+                nIcon = (int) aIcons.GetType().GetField("IconIndex").GetValue(aIcons);
+                aForm.Dispose();
+                fDisposed = aForm.IsDisposed;
+                return n;
             });
             Assert.Equal(DialogResult.Cancel, nResult);
             Assert.InRange(aWatch.ElapsedMilliseconds, 900, 20000);
+            // the image list holds the error, warning and information icons in that order
+            Assert.Equal(2, nIcon);
+            Assert.True(fDisposed);
         }
 
         [Fact]

@@ -40,6 +40,16 @@ namespace Tests
         }
 
         [Fact]
+        public void MalformedRegistryFileIsALoadError()
+        {
+            CardTerminalRegistry aRegistry = new CardTerminalRegistry(true);
+            File.WriteAllText(aRegistry.RegistryFilename, "<CardTerminalClasses><CardTerminalClass><AssignedName>Reader A</AssignedName>" +
+                "<ClassName>PC_SC</ClassName></CardTerminalClass><Unknown/></CardTerminalClasses>");
+            Assert.True(aRegistry.LoadRegistry() < 0);
+            Assert.True(aRegistry.IsRegistered("Reader A"));
+        }
+
+        [Fact]
         public void CreateOfUnknownClassReturnsNullWithErrorInfo()
         {
             CardTerminalConfig aConfig = new CardTerminalConfig("Nowhere");

@@ -113,10 +113,10 @@ public class CardCtApiTerminal
 			if (m_aCtApiWrapper != null) { m_aCtApiWrapper.Dispose();  m_aCtApiWrapper = null; }
 			throw new CardTerminalException(CardTerminalExceptionCode.DriverException, ex);
 		}
-		// On a non-OK status the wrapper is kept and CtInit has already succeeded; it is released
-		// only when the object is disposed.
+		// On a non-OK status the wrapper is released too, as no object is handed out to dispose it.
 		if (nSW != 0x9000)
 		{
+			if (m_aCtApiWrapper != null) { m_aCtApiWrapper.Dispose();  m_aCtApiWrapper = null; }
 			throw new CardTerminalException(
 				CardTerminalExceptionCode.DriverError,
 				string.Format(ResourceStrings.zo(24900), nSW)
@@ -189,12 +189,17 @@ public class CardCtApiTerminal
 		}
 		if (nSW == 0x9000 && vbResp != null)
 		{
+			// Presumably unknown names first; the fields the reply holds replace them.
+			m_sManufacturerName = ResourceStrings.zo(24929);
+			m_sProductName		= ResourceStrings.zo(24929);
+			m_sProductVersion	= ResourceStrings.zo(24940);
+			m_sProductAdditionalInfo = "";
 			if (vbResp.Length >= 5)
 			{
 				// The reply is split into fixed 5-byte fields read as code page 1252. Bytes 0-4
 				// hold the manufacturer, 5-9 the product, 10-14 the version, and anything after
-				// byte 15 is additional info. A 12-byte reply fills only the first two fields
-				// before falling through to the defaults below, which overwrite them.
+				// byte 15 is additional info. A 12-byte reply fills only the first two fields and
+				// keeps the defaults above for the others.
 				m_sManufacturerName = System.Text.Encoding.GetEncoding(1252).GetString(vbResp, 0, 5);
 				if (vbResp.Length >= 10)
 				{
@@ -207,11 +212,6 @@ public class CardCtApiTerminal
 					}
 				}
 			}
-			// Too few bytes returned: give presumably unknown name
-			m_sManufacturerName = ResourceStrings.zo(24929);
-			m_sProductName		= ResourceStrings.zo(24929);
-			m_sProductVersion	= ResourceStrings.zo(24940);
-			m_sProductAdditionalInfo = "";
 		}
 		else
 		{
@@ -471,9 +471,9 @@ public class CardCtApiTerminal
 			throw new CardTerminalException(CardTerminalExceptionCode.DriverException, ex);
 		}
 		aResp = CardResponseAPDU.ParseBytes(vbResp);
-		// A status whose masked form is 0x60A0, such as 0x64A1 or 0x69A0, is treated as coming
-		// from the terminal even when the driver reported the card as the source.
-		if ((aResp.SW & 0xF0F0) == 0x60A0)
+		// A status from 0x64A0 to 0x64AF, such as 0x64A1, is treated as coming from the terminal
+		// even when the driver reported the card as the source.
+		if ((aResp.SW & 0xFFF0) == 0x64A0)
 			nDAD = CtApiAddress.CardTerminal;
 
 		// Every reply from the terminal ends in an exception here, so only answers from the card
@@ -556,7 +556,7 @@ public class CardCtApiTerminal
     /** <summary>
      *	Sends a VERIFY command to a smart card using the card terminal as PinPad.
      *	<para>This method is part of the <see cref="ICardTerminalClass2" /> specification.</para>
-     *	<para>Implementors: Ask the CAD to send a VERIFY command to the card in a specific slot. If it does not return an error, return <c>null</c>, otherwise return a corresponding <see cref="CardResponseAPDU" />.</para>
+     *	<para>Implementors: Ask the CAD to send a VERIFY command to the card in a specific slot. If the PIN entry was cancelled or timed out, return <c>null</c>, otherwise return the corresponding <see cref="CardResponseAPDU" />.</para>
 	 * </summary>
      * <param name="nSlot">The slot in which a card may be present. This is an index from 0 to <see cref="CardTerminalBase.Slots" /> - 1.</param>
      * <param name="aOwner">Any object implementing <see cref="System.Windows.Forms.IWin32Window" />, e.g. a <see cref="Form" />. Used to position forms modally.</param>
@@ -587,8 +587,9 @@ public class CardCtApiTerminal
 		}
 
 		aResp = CardResponseAPDU.ParseBytes(vbResp);
-		// Status 0x6400 and 0x6401 are mapped to null, the value that means no error, while every
-		// other status, including 0x9000, is returned as the response.
+		// Status 0x6400 (timeout) and 0x6401 (cancelled) are mapped to null, the value that means no
+		// PIN was entered, as on the PC/SC path; every other status, including 0x9000, is returned
+		// as the card's response.
 		switch (aResp.SW)
 		{
 			case 0x6400:
@@ -601,7 +602,7 @@ public class CardCtApiTerminal
     /** <summary>
      *	Sends a MODIFY command to a smart card using the card terminal as PinPad.
      *	<para>This method is part of the <see cref="ICardTerminalClass2" /> specification.</para>
-     *	<para>Implementors: Ask the CAD to send a MODIFY command to the card in a specific slot. If it does not return an error, return <c>null</c>, otherwise return a corresponding <see cref="CardResponseAPDU" />.</para>
+     *	<para>Implementors: Ask the CAD to send a MODIFY command to the card in a specific slot. If the PIN entry was cancelled, timed out or the new PINs differ, return <c>null</c>, otherwise return the corresponding <see cref="CardResponseAPDU" />.</para>
 	 * </summary>
      * <param name="nSlot">The slot in which a card may be present. This is an index from 0 to <see cref="CardTerminalBase.Slots" /> - 1.</param>
      * <param name="aOwner">Any object implementing <see cref="System.Windows.Forms.IWin32Window" />, e.g. a <see cref="Form" />. Used to position forms modally.</param>

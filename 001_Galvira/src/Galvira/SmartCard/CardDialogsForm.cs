@@ -62,6 +62,7 @@ protected override void		Dispose							(	bool	iDisposing	)
 	{
 		CardDialogsForm__Dispose_timer();
 	}
+	base.Dispose(iDisposing);
 }
 
 #region	Icon and Text

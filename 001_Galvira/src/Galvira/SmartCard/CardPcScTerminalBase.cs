@@ -479,10 +479,9 @@ namespace Galvira.SmartCard
         //--------------------------------------------------------------------------
         private CardResponseAPDU TransmitT0Case4S(CardCommandAPDU aCommandAPDU)
         {
-            // aFirstCommandAPDU is the same object as aNewCommandAPDU, so it carries Le = 0 by the
-            // time ResendWithLength reads it.
+            // aFirstCommandAPDU is the caller's command, so ResendWithLength truncates to its Le.
             CardCommandAPDU aNewCommandAPDU = (CardCommandAPDU) aCommandAPDU.Clone();
-            CardCommandAPDU aFirstCommandAPDU = aNewCommandAPDU;
+            CardCommandAPDU aFirstCommandAPDU = aCommandAPDU;
 
             // Case 4 goes out with Le cleared, so the card returns only a status. The data is then
             // fetched with a separate GET RESPONSE.

@@ -327,8 +327,7 @@ namespace Galvira.SmartCard
           abPin[0] = (byte) ( 0x20 + sPin.Length );
           for ( int i = 1; i < 8; i++ )
             abPin[i] = 0xff;
-          // Digits overwrite the 0xff filler from byte 1 on; an odd last digit is padded with '0'
-          // instead of F.
+          // Digits overwrite the 0xff filler from byte 1 on; an odd last digit is padded with F.
           EncodingPinBCD( sPin, abPin, 1 );
           break;
 
@@ -680,10 +679,10 @@ namespace Galvira.SmartCard
     /// <param name="nOffset">Offset into byte array.</param>
     private static void EncodingPinBCD( string sPin, byte[] abBuffer, int nOffset )
     {
-      // Odd-length PINs get a trailing '0' so the hex conversion sees whole bytes, e.g. "123"
-      // becomes 0x12 0x30.
+      // Odd-length PINs get a trailing 'F' filler so the hex conversion sees whole bytes, e.g.
+      // "123" becomes 0x12 0x3F.
       if ( ( sPin.Length & 1 ) == 1 )
-        sPin += "0";
+        sPin += "F";
       CardHex.ToByteArray( sPin, abBuffer, nOffset );
     }
 

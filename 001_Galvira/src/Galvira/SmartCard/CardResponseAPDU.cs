@@ -459,13 +459,14 @@ namespace Galvira.SmartCard
 		public override string ToString()
 		{
 			StringBuilder sbText = new StringBuilder(80);
-			sbText.Append("Response-APDU: (SW="); // Do not translate!
+			sbText.Append("Response-APDU: ("); // Do not translate!
 			if (m_vbData != null)
 			{
+				sbText.AppendFormat(null, "Lr={0}, DATA=", m_vbData.Length); // Do not translate!
 				sbText.Append(CardHex.FromByteArray(m_vbData));
-				sbText.Append(", Lr=0, DATA="); // Do not translate!
+				sbText.Append(" \""); // Do not translate!
 				sbText.Append(CardHex.DataToTrace(m_vbData));
-				sbText.Append(", "); // Do not translate!
+				sbText.Append("\", "); // Do not translate!
 			}
 			sbText.AppendFormat(null, "SW=0x{0:X4})", m_nSW); // Do not translate!
 			return sbText.ToString();

@@ -382,12 +382,10 @@ namespace Galvira.SmartCard
 			}
 
 			// The card type reaches the driver only through m_nCardType, because
-			// InternalConnectCard takes no type parameter; this assignment is made before the lock
-			// is taken.
-			m_nCardType = nCardType;
-
+			// InternalConnectCard takes no type parameter; it is set under the same lock.
 			lock (this)
 			{
+				m_nCardType = nCardType;
 				return InternalConnectCard(nSlot, out vbATR);
 			}
 		}

@@ -234,9 +234,9 @@ namespace Galvira.SmartCard
             }
             catch (XmlException)
             {
-                 // Malformed XML is only logged. Entries parsed before the fault stay in the list,
-                 // and their count is returned as if the load succeeded.
+                 // Malformed XML is an error. Entries parsed before the fault stay in the list.
                  LogHelper.WriteLine(" class registry XML file not formatted correctly \n");
+                 return -5;
             }
             finally
             {
@@ -285,32 +285,39 @@ namespace Galvira.SmartCard
                 // A null encoding makes the writer use UTF-8. Any existing file is overwritten in
                 // full.
                 XmlTextWriter myWriter= new XmlTextWriter(this.registryFile, null);
-                // This writes standalone="yes" in the XML declaration.
-                myWriter.WriteStartDocument(true);
-                myWriter.WriteStartElement("CardTerminalClasses");
-                // Entries are written in list order, so LoadRegistry restores the same order.
-                foreach (CardTerminalConfig ctc in terminalClasses)
+                try
                 {
-                    myWriter.WriteStartElement("CardTerminalClass");
-                    myWriter.WriteElementString("AssignedName", ctc.AssignedName);
-                    // AssemblyName is omitted when null, matching its optional read in
-                    // LoadRegistry.
-                    if (ctc.AssemblyName != null)
-                        myWriter.WriteElementString("AssemblyName", ctc.AssemblyName);
-                    myWriter.WriteElementString("ClassName", ctc.ClassName);
-                    myWriter.WriteElementString("Enabled", System.Xml.XmlConvert.ToString(ctc.Enabled));
-                    // Enabled and SecurePin are always written, even though LoadRegistry treats
-                    // both as optional.
-                    myWriter.WriteElementString("SecurePin", System.Xml.XmlConvert.ToString(ctc.UseSecurePin));
-                    // Config is written raw with no escaping. It must be a complete Configuration
-                    // element, or the next LoadRegistry stops at it.
-                    if (ctc.Config != null)
-                        myWriter.WriteRaw(ctc.Config);
+                    // This writes standalone="yes" in the XML declaration.
+                    myWriter.WriteStartDocument(true);
+                    myWriter.WriteStartElement("CardTerminalClasses");
+                    // Entries are written in list order, so LoadRegistry restores the same order.
+                    foreach (CardTerminalConfig ctc in terminalClasses)
+                    {
+                        myWriter.WriteStartElement("CardTerminalClass");
+                        myWriter.WriteElementString("AssignedName", ctc.AssignedName);
+                        // AssemblyName is omitted when null, matching its optional read in
+                        // LoadRegistry.
+                        if (ctc.AssemblyName != null)
+                            myWriter.WriteElementString("AssemblyName", ctc.AssemblyName);
+                        myWriter.WriteElementString("ClassName", ctc.ClassName);
+                        myWriter.WriteElementString("Enabled", System.Xml.XmlConvert.ToString(ctc.Enabled));
+                        // Enabled and SecurePin are always written, even though LoadRegistry treats
+                        // both as optional.
+                        myWriter.WriteElementString("SecurePin", System.Xml.XmlConvert.ToString(ctc.UseSecurePin));
+                        // Config is written raw with no escaping. It must be a complete Configuration
+                        // element, or the next LoadRegistry stops at it.
+                        if (ctc.Config != null)
+                            myWriter.WriteRaw(ctc.Config);
+                        myWriter.WriteEndElement();
+                    }
                     myWriter.WriteEndElement();
+                    myWriter.WriteEndDocument();
                 }
-                myWriter.WriteEndElement();
-                myWriter.WriteEndDocument();
-                myWriter.Close();
+                finally
+                {
+                    // Closed on every path, so a failed write does not keep the file open.
+                    myWriter.Close();
+                }
             }
 
             else
@@ -482,13 +489,15 @@ namespace Galvira.SmartCard
             System.Collections.Specialized.StringCollection readers= new System.Collections.Specialized.StringCollection();
             bool bDirty= false;
 
-            // If the context cannot be established, readers stays empty. The removal loop below
-            // then drops every PCSC and MCARD entry.
+            // If the context cannot be established, no reader list is known, and the registry stays
+            // as it is.
             using (PcSc.SCardResourceManager rm= new PcSc.SCardResourceManager())
             {
                 // The context uses user scope, so only readers visible to this user are listed.
                 if (rm.EstablishContext(PcSc.SCardContextScope.User))
                     rm.ListReaders(readers);
+                else
+                    return;
             }
 
             foreach (string rdr in readers)
@@ -556,12 +565,14 @@ namespace Galvira.SmartCard
             System.Collections.Specialized.StringCollection readers= new System.Collections.Specialized.StringCollection();
             bool bDirty= false;
 
-            // An empty reader list removes all PCSC and MCARD entries, just as in
-            // AutoRegisterPcSc.
+            // An empty reader list removes all PCSC and MCARD entries; without a context the
+            // registry stays as it is, just as in AutoRegisterPcSc.
             using (PcSc.SCardResourceManager rm= new PcSc.SCardResourceManager())
             {
                 if (rm.EstablishContext(PcSc.SCardContextScope.User))
                     rm.ListReaders(readers);
+                else
+                    return;
             }
 
             // The loop runs in reverse so that RemoveAt does not shift entries that have not been

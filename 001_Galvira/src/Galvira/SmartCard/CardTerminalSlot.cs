@@ -276,12 +276,14 @@ namespace Galvira.SmartCard
         /// <exception cref="CardTerminalException">The accepted card was withdrawn.</exception>
         public CardActivationResult ReconnectCard(out byte[] vbAtr)
         {
-            // When the card was reset, vbAtr carries the new ATR, but the stored atr field is not
-            // updated.
+            // When the card was reset, vbAtr carries the new ATR, and the stored atr field takes it.
             if (this.State != CardTerminalSlotState.Accepted)
                 throw new CardTerminalException(CardTerminalExceptionCode.CardWithdrawn);
 
-            return this.cardTerminal.ReconnectCard(this.SlotNumber, out vbAtr);
+            CardActivationResult nResult = this.cardTerminal.ReconnectCard(this.SlotNumber, out vbAtr);
+            if (vbAtr != null)
+                this.atr = vbAtr;
+            return nResult;
         }
         #endregion
 

@@ -82,6 +82,7 @@ namespace Galvira.SmartCard
 
                     msg = szIndent + msg;
                 }
+                Trace.WriteLine(msg);
             }
         }
         #endregion

@@ -448,7 +448,7 @@ namespace Galvira.SmartCard.PcSc
 		{
 			if (bDisposed)
 				throw new ObjectDisposedException(ExceptionMessage.sObjectDisposed);
-			// When no ATR is reported, vbATR stays null. The ATR buffer holds up to 32 bytes.
+			// When no ATR is reported, vbATR stays null. The ATR buffer holds up to 33 bytes.
 			vbATR = null;
 			
 			// get status of the connected reader
@@ -459,7 +459,7 @@ namespace Galvira.SmartCard.PcSc
 				System.Text.StringBuilder(256);
 			uint nReaderNameLength = (uint) aReaderName.Capacity;
 			uint nReaderState, nProtocolID;
-			byte[] vbAtrWithTrailingZeros = new byte[32];
+			byte[] vbAtrWithTrailingZeros = new byte[33];
 			uint nAtrLength = (uint) vbAtrWithTrailingZeros.Length;
 			uint nReturnCode = NativeMethods.SCardStatus(nCardHandle,
 				aReaderName, ref nReaderNameLength,
