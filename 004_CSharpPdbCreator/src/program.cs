@@ -29,7 +29,7 @@ namespace CSharp_PdbCreator
             // PDFsharp finds no Windows fonts on Linux; its fallback resolver serves where 'Courier New' is missing.
             PdfSharp.Fonts.GlobalFontSettings.FallbackFontResolver = new PdfSharp.Snippets.Font.FailsafeFontResolver();
             // A false result means an exception was caught and its message already printed.
-            if (!testCreateImageDocument(args[0], args[1], debugMode))
+            if (!CreateTextDocument(args[0], args[1], debugMode))
             {
                 System.Console.WriteLine("Error Creating PDF " + args[1] + "  Press any key to continue.");
                 System.Console.ReadKey();
@@ -41,7 +41,7 @@ namespace CSharp_PdbCreator
         /// Returns true only after the PDF was saved; any failure while reading, drawing or saving
         /// is caught, printed and reported as false.
         /// </summary>
-        static bool testCreateImageDocument(string inputFile, string outputFile, bool debugMode)
+        static bool CreateTextDocument(string inputFile, string outputFile, bool debugMode)
         {
             try
             {
@@ -58,10 +58,10 @@ namespace CSharp_PdbCreator
                 XGraphics gfx = XGraphics.FromPdfPage(page);
 
                 // Create a series of fonts
-                XFont monot12 = new XFont("Courier New", 12);
+                XFont courier12 = new XFont("Courier New", 12);
 
                 // Define the amount of characters in a string for the header length should be: 80
-                string stringp1 = "                                                                          Page#";
+                string headerPrefix = "                                                                          Page#";
 
                 // Define the size and metrics of the page
                 int y = 5; // The amount to add to Y each time add text to the page. This value is the size of the line, in point.
@@ -73,7 +73,7 @@ namespace CSharp_PdbCreator
                 int pageNumber = 1; // The current page number
 
                 // Open the inputdoc file
-                string[] charlist = System.IO.File.ReadAllText(inputFile).Split('\n');
+                string[] lines = System.IO.File.ReadAllText(inputFile).Split('\n');
 
                 if (debugMode)
                 {
@@ -84,11 +84,10 @@ namespace CSharp_PdbCreator
                 string sLine = "";
 
                 // Loop through all lines in the text file
-                for (int i = 0; i < charlist.Length; i++)
+                for (int i = 0; i < lines.Length; i++)
                 {
                     // Splitting on '\n' only, so lines from CRLF files keep a trailing '\r'.
-                    StringBuilder sb = new StringBuilder(charlist[i]);
-                    sb.ToString();
+                    StringBuilder sb = new StringBuilder(lines[i]);
                     // Check if character is empty box then replace with euro character € so the program runs properly
                     for (int j = 0; j < sb.Length; j++)
                     {
@@ -103,7 +102,7 @@ namespace CSharp_PdbCreator
                     // Set the line to print and print the line
                     sLine = sb.ToString();
                     // The first page gets no header; only pages started by the loop are numbered.
-                    gfx.DrawString(sLine, monot12, XBrushes.Black,
+                    gfx.DrawString(sLine, courier12, XBrushes.Black,
                         new XRect(x, y, page.Width.Point, page.Height.Point),
                         XStringFormats.TopLeft);
 
@@ -126,7 +125,7 @@ namespace CSharp_PdbCreator
                         y = 5; // Reset the Y axis to top
 
                         // Add header to our new page
-                        gfx.DrawString(stringp1 + pageNumber, monot12, XBrushes.Black,
+                        gfx.DrawString(headerPrefix + pageNumber, courier12, XBrushes.Black,
                         new XRect(x, y, page.Width.Point, page.Height.Point),
                         XStringFormats.TopLeft);
 
