@@ -144,8 +144,6 @@ namespace TmgrFtpFiles
 
                 // Get the stream to read the remote file from.
                 Stream responseStream = response.GetResponseStream();
-                // len is read but never used; the loop stops on a zero read, not on this length.
-                long len = response.ContentLength;
                 int bufferSize = 2048;
 
                 int readCount;
@@ -208,58 +206,58 @@ namespace TmgrFtpFiles
                     string blockText = File.ReadAllText(tmgrParmFile);
                     // The file is one block of "key=value" pairs separated by '|'; line breaks are
                     // not separators, so a newline left in a value stays part of it.
-                    string[] strings = blockText.Split('|');
-                    foreach (string s in strings)
+                    string[] pairs = blockText.Split('|');
+                    foreach (string s in pairs)
                     {
                         // The split is limited to two parts so a value may itself contain '='; a
                         // piece with no '=' has no [1], but its key never matches one of the
                         // names, so [1] is not read.
-                        string[] strings2 = s.Split(new char[] { '=' }, 2);
+                        string[] keyValue = s.Split(new char[] { '=' }, 2);
                         // Key names are compared exactly and case-sensitively; unknown keys are
                         // skipped, and a repeated key keeps its last value.
-                        if (strings2[0] == "szActionType")
+                        if (keyValue[0] == "szActionType")
                         {
-                            szActionType = strings2[1];
+                            szActionType = keyValue[1];
                             continue;
                         }
-                        else if (strings2[0] == "szResultsFileName")
+                        else if (keyValue[0] == "szResultsFileName")
                         {
-                            szResultsFileName = strings2[1];
+                            szResultsFileName = keyValue[1];
                             continue;
                         }
-                        else if (strings2[0] == "szURL")
+                        else if (keyValue[0] == "szURL")
                         {
-                            szURL = strings2[1];
+                            szURL = keyValue[1];
                             continue;
                         }
-                        else if (strings2[0] == "szUserName")
+                        else if (keyValue[0] == "szUserName")
                         {
-                            szUserName = strings2[1];
+                            szUserName = keyValue[1];
                             continue;
                         }
-                        else if (strings2[0] == "szPassword")
+                        else if (keyValue[0] == "szPassword")
                         {
-                            szPassword = strings2[1];
+                            szPassword = keyValue[1];
                             continue;
                         }
-                        else if (strings2[0] == "szInFileName")
+                        else if (keyValue[0] == "szInFileName")
                         {
-                            szInFileName = strings2[1];
+                            szInFileName = keyValue[1];
                             continue;
                         }
-                        else if (strings2[0] == "szSubDirectory")
+                        else if (keyValue[0] == "szSubDirectory")
                         {
-                            szSubDirectory = strings2[1];
+                            szSubDirectory = keyValue[1];
                             continue;
                         }
-                        else if (strings2[0] == "szDownloadFile")
+                        else if (keyValue[0] == "szDownloadFile")
                         {
-                            szDownloadFile = strings2[1];
+                            szDownloadFile = keyValue[1];
                             continue;
                         }
-                        else if (strings2[0] == "DiagnosticMode")
+                        else if (keyValue[0] == "DiagnosticMode")
                         {
-                            DiagnosticMode = strings2[1];
+                            DiagnosticMode = keyValue[1];
                             continue;
                         }
                     }
