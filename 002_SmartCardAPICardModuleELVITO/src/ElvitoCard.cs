@@ -33,17 +33,17 @@ namespace SmartCardAPI.CardModule.ELVITO
         /// <summary>
         /// Sector number of the authenticated card
         /// </summary>
-        private int authSector = SW_NULL;
+        private int authSector = PCSC_PART3.KEY_NUMBER_INVALID;
 
         /// <summary>
         /// Type of key used to authenticate the card
         /// </summary>
-        private int authKeyType = 0xFF;
+        private int authKeyType = PCSC_PART3.KEY_TYPE_INVALID;
 
         /// <summary>
         /// Card part 3
         /// </summary>
-        private CardPcscPart3 cardPrt3;
+        private CardPcscPart3 cardPart3;
 
         /// <summary>
         /// True if the card UID could be read
@@ -63,7 +63,7 @@ namespace SmartCardAPI.CardModule.ELVITO
 
             cardHandle = hCard;
 
-            cardPrt3 = new CardPcscPart3(cardHandle.GetATR());
+            cardPart3 = new CardPcscPart3(cardHandle.GetATR());
 
             byte[] uid = getUID();
             if (uid == null)
@@ -98,14 +98,14 @@ namespace SmartCardAPI.CardModule.ELVITO
         {
             if (cardHandle == null) { throw new ArgumentNullException(); }
 
-            if (!cardPrt3.isValid) { ElvitoCardError.Update("Only storage contactless cards are suported. Please use a storage card and try again!"); return false; }
+            if (!cardPart3.isValid) { ElvitoCardError.Update("Only storage contactless cards are suported. Please use a storage card and try again!"); return false; }
 
-            authSector = SW_NULL;
-            authKeyType = 0xFF;
+            authSector = PCSC_PART3.KEY_NUMBER_INVALID;
+            authKeyType = PCSC_PART3.KEY_TYPE_INVALID;
 
             //1.Generate the authentication command to be sent to the reader
             byte[] abGeneralAuthenticate = new byte[5] { 0x01, (byte)((0xFF00 & blockAddress) >> 8), (byte)blockAddress, (byte)keyType, (byte)keyNumber };
-            CardCommandAPDU requestAuth = new CardCommandAPDU(0xFF, 0x86, 0x00, 0x00, abGeneralAuthenticate);
+            CardCommandAPDU requestAuth = new CardCommandAPDU(PCSC_PART3.CLA, PCSC_PART3.INS_GENERAL_AUTHENTICATE, 0x00, 0x00, abGeneralAuthenticate);
 
             //2.Setup CLA for contactless and send authentication command to the card
             CardResponseAPDU responseAuth = cardHandle.SendCommand(requestAuth);
@@ -139,9 +139,9 @@ namespace SmartCardAPI.CardModule.ELVITO
         {
             if (cardHandle == null) { throw new ArgumentNullException(); }
 
-            if (!cardPrt3.isValid) { ElvitoCardError.Update("Only storage contactless cards are suported. Please use a storage card and try again!"); return false; }
+            if (!cardPart3.isValid) { ElvitoCardError.Update("Only storage contactless cards are suported. Please use a storage card and try again!"); return false; }
 
-            CardCommandAPDU requestLoadKey = new CardCommandAPDU(0xFF, 0x82, (byte)keyStructure, (byte)keyNumber, keyValue);
+            CardCommandAPDU requestLoadKey = new CardCommandAPDU(PCSC_PART3.CLA, PCSC_PART3.INS_LOAD_KEY, (byte)keyStructure, (byte)keyNumber, keyValue);
             CardResponseAPDU responseLoadKey = cardHandle.SendCommand(requestLoadKey);
 
             if (responseLoadKey.SW != SW_SUCCESS)
@@ -163,9 +163,9 @@ namespace SmartCardAPI.CardModule.ELVITO
         {
             if (cardHandle == null) { throw new ArgumentNullException(); }
 
-            if (!cardPrt3.isValid) { ElvitoCardError.Update("Only storage contactless cards are suported. Please use a storage card and try again!"); return null; }
+            if (!cardPart3.isValid) { ElvitoCardError.Update("Only storage contactless cards are suported. Please use a storage card and try again!"); return null; }
 
-            CardCommandAPDU requestRead = new CardCommandAPDU(0xFF, 0xB0, (byte)((0xFF00 & address) >> 8), (byte)address, length);
+            CardCommandAPDU requestRead = new CardCommandAPDU(PCSC_PART3.CLA, PCSC_PART3.INS_READ_DATA, (byte)((0xFF00 & address) >> 8), (byte)address, length);
             CardResponseAPDU responseRead = cardHandle.SendCommand(requestRead);
 
             if (responseRead.SW != SW_SUCCESS)
@@ -181,9 +181,9 @@ namespace SmartCardAPI.CardModule.ELVITO
         {
             if (cardHandle == null) { throw new ArgumentNullException(); }
 
-            if (!cardPrt3.isValid) { ElvitoCardError.Update("Only storage contactless cards are suported. Please use a storage card and try again!"); return false; }
+            if (!cardPart3.isValid) { ElvitoCardError.Update("Only storage contactless cards are suported. Please use a storage card and try again!"); return false; }
 
-            CardCommandAPDU requestWrite = new CardCommandAPDU(0xFF, 0xD6, (byte)((0xFF00 & address) >> 8), (byte)address, data);
+            CardCommandAPDU requestWrite = new CardCommandAPDU(PCSC_PART3.CLA, PCSC_PART3.INS_WRITE_DATA, (byte)((0xFF00 & address) >> 8), (byte)address, data);
             CardResponseAPDU responseWrite = cardHandle.SendCommand(requestWrite);
 
             if (responseWrite.SW != SW_SUCCESS)
@@ -199,13 +199,13 @@ namespace SmartCardAPI.CardModule.ELVITO
         {
             if (cardHandle == null) { throw new ArgumentNullException(); }
 
-            if (!cardPrt3.isValid) { ElvitoCardError.Update("Only storage contactless cards are suported. Please use a storage card and try again!"); return false; }
+            if (!cardPart3.isValid) { ElvitoCardError.Update("Only storage contactless cards are suported. Please use a storage card and try again!"); return false; }
 
             byte cur = 0;
-            byte num1 = 3;
+            byte p2 = 3;
             byte[] tag_array = new byte[]{   0xa1, 0x08, //(tag: data object
                                                0x80, 0x01, cur, //tag: increment area number is 'cur'
-                                               0x81, 0x04, (byte)(0x00), (byte)0x00, (byte)0x00, (byte)0x00 //tag: increment value
+                                               0x81, 0x04, 0x00, 0x00, 0x00, 0x00 //tag: increment value
                                            };
             tag_array[4] = (byte)address; //tag: transaction number
 
@@ -214,7 +214,7 @@ namespace SmartCardAPI.CardModule.ELVITO
             tag_array[9] = (byte)(newValue >> 16);
             tag_array[10] = (byte)(newValue >> 24);
 
-            CardCommandAPDU datacommand = new CardCommandAPDU(0xFF, (byte)0xC2, cur, num1, tag_array);
+            CardCommandAPDU datacommand = new CardCommandAPDU(PCSC_PART3.CLA, PCSC_PART3.INS_INCREMENT_DECREMENT, cur, p2, tag_array);
             CardResponseAPDU dataresponse = cardHandle.SendCommand(datacommand);
             if (dataresponse.SW != SW_SUCCESS)
             {
@@ -238,7 +238,7 @@ namespace SmartCardAPI.CardModule.ELVITO
         /// </summary>
         public string CardName
         {
-            get { return cardPrt3.CardName; }
+            get { return cardPart3.CardName; }
         }
 
         /// <summary>
@@ -259,7 +259,7 @@ namespace SmartCardAPI.CardModule.ELVITO
         {
             get
             {
-                return cardPrt3.isValid;
+                return cardPart3.isValid;
             }
         }
 
@@ -277,7 +277,7 @@ namespace SmartCardAPI.CardModule.ELVITO
         /// </summary>
         public string Standard
         {
-            get { return cardPrt3.CardProtocol; }
+            get { return cardPart3.CardProtocol; }
         }
 
         /// <summary>
@@ -315,7 +315,7 @@ namespace SmartCardAPI.CardModule.ELVITO
         {
             if (cardHandle == null) { throw new ArgumentNullException(); }
             //Create the UID reading command, UID command is 0xFFCA000000
-            CardCommandAPDU cmd = new CardCommandAPDU(0xFF, 0xCA, 0x00, 0x00, 0x0100);
+            CardCommandAPDU cmd = new CardCommandAPDU(PCSC_PART3.CLA, PCSC_PART3.INS_GET_DATA, 0x00, 0x00, 0x0100);
 
             //Send command to the reader
             CardResponseAPDU resp = cardHandle.SendCommand(cmd);
@@ -323,13 +323,12 @@ namespace SmartCardAPI.CardModule.ELVITO
             if (!resp.IsSuccessful) { return null; }
 
             //Get and return the UID
-            byte[] UID = resp.GetData();
-            resp.GenerateBytes();
+            byte[] uid = resp.GetData();
 
             //Only UIDs of at least 4bytes (Mifare 1K,4K) or 7bytes (Ultralight C, DESFire, Mifare Au Light C, etc.) will be accepted
-            if (UID.Length < 4) { return null; }
+            if (uid.Length < 4) { return null; }
 
-            return UID;
+            return uid;
         }
 
         /// <summary>
