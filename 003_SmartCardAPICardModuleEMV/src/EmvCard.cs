@@ -88,58 +88,58 @@ namespace SmartCardAPI.CardModule.EMV
                     _fci = null;
 
 
-                int smallesPriorityIndicator = -1;
-                CardDataObject primitiveDataObject = _fci == null ? null : CardDataObject.Parse(_fci);
-                if (primitiveDataObject != null && primitiveDataObject.IsConstructed)
+                int directorySfi = -1;
+                CardDataObject fciTemplate = _fci == null ? null : CardDataObject.Parse(_fci);
+                if (fciTemplate != null && fciTemplate.IsConstructed)
                 {
-                    CardDataObject dfName = primitiveDataObject.List.Find(0x84);
+                    CardDataObject dfName = fciTemplate.List.Find(0x84);
                     if (dfName != null)
                     {
-                        byte[] tByte = dfName.Value;
+                        byte[] ignore = dfName.Value;
                     }
-                    CardDataObject propietaryFCI = primitiveDataObject.List.Find(0xA5);
-                    if (propietaryFCI != null)
+                    CardDataObject proprietaryFci = fciTemplate.List.Find(0xA5);
+                    if (proprietaryFci != null)
                     {
-                        if (propietaryFCI.IsConstructed)
+                        if (proprietaryFci.IsConstructed)
                         {
-                            CardDataObject smallestPriorityIndicator = propietaryFCI.List.Find(0x88);
-                            if (smallestPriorityIndicator != null)
+                            CardDataObject shortFileIdentifier = proprietaryFci.List.Find(0x88);
+                            if (shortFileIdentifier != null)
                             {
-                                smallesPriorityIndicator = smallestPriorityIndicator.Value[0];
+                                directorySfi = shortFileIdentifier.Value[0];
                             }
 
 
 
-                            CardDataObject fciIssuerDiscretionaryData = propietaryFCI.List.Find(0x5F2D);
-                            if (fciIssuerDiscretionaryData != null)
+                            CardDataObject languagePreference = proprietaryFci.List.Find(0x5F2D);
+                            if (languagePreference != null)
                             {
-                                byte[] tByte = fciIssuerDiscretionaryData.Value;
+                                byte[] ignore = languagePreference.Value;
                             }
 
-                            CardDataObject discretionaryData = propietaryFCI.List.Find(0x9F11);
-                            if (discretionaryData != null)
+                            CardDataObject issuerCodeTableIndex = proprietaryFci.List.Find(0x9F11);
+                            if (issuerCodeTableIndex != null)
                             {
-                                byte tByte = discretionaryData.Value[0];
+                                byte ignore = issuerCodeTableIndex.Value[0];
                             }
 
                         }
 
                         // The directory SFI is read only when it is above zero. A missing tag 0x88
                         // leaves it at -1, so the record read is skipped.
-                        if (smallesPriorityIndicator > 0)
+                        if (directorySfi > 0)
                         {
                             // Same P2 layout as in Read: the SFI from the directory moves up three
                             // bits and is ORed with 0x04. Only record 1 of the directory file is
                             // read here, so only the first application entry it holds is used.
-                            byte p2 = (byte)((smallesPriorityIndicator << 3) | 0x04);
+                            byte p2 = (byte)((directorySfi << 3) | 0x04);
                             byte p1 = 0x01;
-                            CardCommandAPDU c = new CardCommandAPDU(0x00, 0xB2, p1, p2, 256);
+                            CardCommandAPDU readRecordCommand = new CardCommandAPDU(0x00, 0xB2, p1, p2, 256);
 
 
-                            CardResponseAPDU readRecordResponse = _cardHandle.SendCommand(c);
-                            bool r = readRecordResponse.IsSuccessful && readRecordResponse.GetData() != null;
+                            CardResponseAPDU readRecordResponse = _cardHandle.SendCommand(readRecordCommand);
+                            bool recordRead = readRecordResponse.IsSuccessful && readRecordResponse.GetData() != null;
 
-                            CardDataObject dataObject = r ? CardDataObject.Parse(readRecordResponse.GetData()) : null;
+                            CardDataObject dataObject = recordRead ? CardDataObject.Parse(readRecordResponse.GetData()) : null;
                             if (dataObject != null && dataObject.Tag == 0x70)
                             {
                                 if (dataObject.IsConstructed)
@@ -148,25 +148,24 @@ namespace SmartCardAPI.CardModule.EMV
                                     if (applTemplate != null && applTemplate.IsConstructed)
                                     {
 
-                                        CardDataObject ADFName = applTemplate.List.Find(0x4F);
-                                        if (ADFName != null)
+                                        CardDataObject adfName = applTemplate.List.Find(0x4F);
+                                        if (adfName != null)
                                         {
-                                            _aid = ADFName.Value;
+                                            _aid = adfName.Value;
                                         }
 
                                         CardDataObject appPreferredName = applTemplate.List.Find(0x50);
                                         if (appPreferredName != null)
                                         {
-                                            byte[] tByte = appPreferredName.Value;
                                             // The card name becomes the trace form of the
                                             // preferred-name bytes, replacing the default.
-                                            _cardName = CardHex.DataToTrace(tByte);
+                                            _cardName = CardHex.DataToTrace(appPreferredName.Value);
                                         }
 
-                                        CardDataObject tb = applTemplate.List.Find(0x87);
-                                        if (tb != null)
+                                        CardDataObject applicationPriorityIndicator = applTemplate.List.Find(0x87);
+                                        if (applicationPriorityIndicator != null)
                                         {
-                                            byte tByte = tb.Value[0];
+                                            byte ignore = applicationPriorityIndicator.Value[0];
                                         }
                                     }
 
@@ -249,25 +248,25 @@ namespace SmartCardAPI.CardModule.EMV
                 {
                     byte[] ignore = dfName.Value;
                 }
-                CardDataObject tb = cdo.List.Find(0xA5);
-                if (tb != null && tb.IsConstructed)
+                CardDataObject proprietaryFci = cdo.List.Find(0xA5);
+                if (proprietaryFci != null && proprietaryFci.IsConstructed)
                 {
-                    CardDataObject applicationLabel = tb.List.Find(0x50);
+                    CardDataObject applicationLabel = proprietaryFci.List.Find(0x50);
                     if (applicationLabel != null)
                     {
                         byte[] ignore = applicationLabel.Value;
                     }
-                    CardDataObject applicationPriorityIndicator = tb.List.Find(0x87);
+                    CardDataObject applicationPriorityIndicator = proprietaryFci.List.Find(0x87);
                     if (applicationPriorityIndicator != null)
                     {
                         byte ignore = applicationPriorityIndicator.Value[0];
                     }
-                    CardDataObject languagePreference = tb.List.Find(0x5F2D);
+                    CardDataObject languagePreference = proprietaryFci.List.Find(0x5F2D);
                     if (languagePreference != null)
                     {
                         byte[] ignore = languagePreference.Value;
                     }
-                    CardDataObject issuerCodeTableIndex = tb.List.Find(0x9F11);
+                    CardDataObject issuerCodeTableIndex = proprietaryFci.List.Find(0x9F11);
                     if (issuerCodeTableIndex != null)
                     {
                         byte ignore = issuerCodeTableIndex.Value[0];
@@ -296,13 +295,13 @@ namespace SmartCardAPI.CardModule.EMV
         private bool Select(string cardName, byte[] rid, string pixCountryAndAppCode, byte[] pix)
         {
             // The name has the form "scheme/product", for example "VISA/ELECTRON".
-            string cardNameM = cardName + "/" + pixCountryAndAppCode;
+            string fullCardName = cardName + "/" + pixCountryAndAppCode;
 
             // The full AID is the RID followed by the PIX.
-            byte[] tb = new byte[rid.Length + pix.Length];
-            Array.Copy(rid, tb, rid.Length);
-            Array.Copy(pix, 0, tb, rid.Length, pix.Length);
-            return this.Select(cardNameM, tb);
+            byte[] aid = new byte[rid.Length + pix.Length];
+            Array.Copy(rid, aid, rid.Length);
+            Array.Copy(pix, 0, aid, rid.Length, pix.Length);
+            return this.Select(fullCardName, aid);
         }
 
         public byte[] SelectSystemEnvironment(byte[] aid)
@@ -321,38 +320,38 @@ namespace SmartCardAPI.CardModule.EMV
         }
         #endregion
         #region GPO COMMAND
-                 public byte[] GetProcessingOptions()
+        public byte[] GetProcessingOptions()
         {//GPO 
 
             // PDOL data object tag 0x83 with zero length, so the command sends no terminal data.
             byte[] commandData = new byte[] { 0x83,0x00 };
             //GetProcessingOptions
-            CardCommandAPDU GPOCommand = new CardCommandAPDU(0x80, 0xA8, 0x00, 0x00, commandData, 256);
+            CardCommandAPDU GPOCommand = new CardCommandAPDU(EMV.CLA, EMV.INS_GET_PROCESSING_OPTIONS, 0x00, 0x00, commandData, 256);
             CardResponseAPDU response = _cardHandle.SendCommand(GPOCommand);
             if (!response.IsSuccessful)
             {
                 return null;
             }
 
-            byte[] tb = response.GetData();
+            byte[] responseData = response.GetData();
             int index = 0;
-            EMV_TAG emv_TAG = EMV_TAG.Unknown;
+            EMV_TAG responseFormat = EMV_TAG.Unknown;
             // The first byte of the response picks the format. Any tag other than 0x80 or 0x77
             // returns null before parsing.
-            if (tb[index] == 0x80)
+            if (responseData[index] == 0x80)
             {
-                emv_TAG = EMV_TAG.ResponseMessageFormat1;
+                responseFormat = EMV_TAG.ResponseMessageFormat1;
             }
-            if (tb[index] == 0x77)
+            if (responseData[index] == 0x77)
             {
-                emv_TAG = EMV_TAG.ResponseMessageFormat2;
+                responseFormat = EMV_TAG.ResponseMessageFormat2;
             }
-            if (emv_TAG == EMV_TAG.Unknown)
+            if (responseFormat == EMV_TAG.Unknown)
             {
                 return null;
             }
             
-            CardDataObject cdo = CardDataObject.Parse(tb);
+            CardDataObject cdo = CardDataObject.Parse(responseData);
             if (cdo == null)
             {
                 return null;
@@ -362,7 +361,7 @@ namespace SmartCardAPI.CardModule.EMV
             // Format 1 must be a primitive object with raw bytes, and format 2 must be a
             // constructed template holding separate AIP and file locator objects. A mismatch
             // between tag and structure gives null.
-            if (emv_TAG == EMV_TAG.ResponseMessageFormat1)
+            if (responseFormat == EMV_TAG.ResponseMessageFormat1)
             {
                 if (cdo.IsConstructed)
                 {
@@ -372,15 +371,15 @@ namespace SmartCardAPI.CardModule.EMV
                 // Format 1 uses a single-byte length, so the whole response must be exactly that
                 // length plus the tag and length bytes. For example, 0x80 0x0A followed by 10
                 // bytes is 12 in total.
-                if (tb.Length != tb[index++] + 2)
+                if (responseData.Length != responseData[index++] + 2)
                 {
                     return null;
                 }
                 
-                AIPBytes[0] = tb[index++];
-                AIPBytes[1] = tb[index++];
+                AIPBytes[0] = responseData[index++];
+                AIPBytes[1] = responseData[index++];
             }
-            else //emv_TAG == EMV_TAG.ResponseMessageFormat2
+            else //responseFormat == EMV_TAG.ResponseMessageFormat2
             {
                 if (!cdo.IsConstructed)
                 {
@@ -395,83 +394,72 @@ namespace SmartCardAPI.CardModule.EMV
             }
             this._cardData.ApplicationInterchangeProfile = AIPBytes;
 
-            // These flags are taken from the first AIP byte and are only computed here, not
-            // stored.
-            bool clearTextPINVerificationSupported = ((this._cardData.ApplicationInterchangeProfile[0] & 0x40) != 0) ? true : false;
-            bool msdSupported = ((this._cardData.ApplicationInterchangeProfile[0] & 0x20) == 0) ? true : false;
-            bool plaintextVspPINVerificationSupported = ((this._cardData.ApplicationInterchangeProfile[0] & 0x10) == 0) ? true : false;
-            bool internalAuthenticateSupported = ((this._cardData.ApplicationInterchangeProfile[0] & 0x08) == 0) ? true : false;
-            bool exceptionFileSupported = ((this._cardData.ApplicationInterchangeProfile[0] & 0x04) == 0) ? true : false;
-            bool CDASupported = ((this._cardData.ApplicationInterchangeProfile[0] & 0x01) == 0) ? true : false;
-
-
-
-            byte[] emvData = new byte[4];
-            if (emv_TAG == EMV_TAG.ResponseMessageFormat1)
+            byte[] fileLocator = new byte[4];
+            if (responseFormat == EMV_TAG.ResponseMessageFormat1)
             {
                 // In format 1 the response is tag 0x80, one length byte, two AIP bytes, then the
                 // file locator. So the locator starts at offset 4 and is the total length minus 4.
                 // A 14-byte response gives a 10-byte locator.
-                Array.Resize(ref emvData, tb.Length - 4);
-                Array.Copy(tb, 4, emvData, 0, emvData.Length);
+                Array.Resize(ref fileLocator, responseData.Length - 4);
+                Array.Copy(responseData, 4, fileLocator, 0, fileLocator.Length);
             }
-            else //emv_TAG == EMV_TAG.ResponseMessageFormat2
+            else //responseFormat == EMV_TAG.ResponseMessageFormat2
             {
                 CardDataObject applicationFileLocator = cdo.Find((int)EMV_TAG.ApplicationFileLocator);
                 if (applicationFileLocator.Value == null)
                 {
                     return null;
                 }                
-                Array.Resize(ref emvData, applicationFileLocator.Value.Length);
-                Array.Copy(applicationFileLocator.Value, emvData, emvData.Length);
+                Array.Resize(ref fileLocator, applicationFileLocator.Value.Length);
+                Array.Copy(applicationFileLocator.Value, fileLocator, fileLocator.Length);
             }
 
-            int index2 = 0;
+            int locatorIndex = 0;
             // The file locator is a list of 4-byte entries: SFI byte, first record, last record,
             // and the count of records used in offline data authentication. Each entry reads its
             // records in order, and the first record that fails to import stops the whole call
             // with null.
-            while (index2 < emvData.Length)
+            while (locatorIndex < fileLocator.Length)
             {
-                byte c1 = emvData[index2++];
-                if ((c1 & 0x07) != 0)
+                byte sfiByte = fileLocator[locatorIndex++];
+                if ((sfiByte & 0x07) != 0)
                 {
                     return null;
                 }
                 // The upper five bits of the first byte of each locator entry are the short file
                 // identifier and the low three bits must be zero. For example, 0x08 gives SFI 1
                 // and 0x10 gives SFI 2. Any other low bits end processing with null.
-                byte sfi = (byte)((c1 & 0xF8) >> 3);
-                byte startingRecordNumber = emvData[index2++];
+                byte sfi = (byte)((sfiByte & 0xF8) >> 3);
+                byte startingRecordNumber = fileLocator[locatorIndex++];
                 if (startingRecordNumber == 0)
                 {
                     return null;
                 }
-                byte endingRecordNumber = emvData[index2++];
+                byte endingRecordNumber = fileLocator[locatorIndex++];
                 if (endingRecordNumber < startingRecordNumber)
                 {
                     return null;
                 }
-                byte numRecordsInvolvedInOfflineDataAuthentication = emvData[index2++];
+                byte numRecordsInvolvedInOfflineDataAuthentication = fileLocator[locatorIndex++];
 
                 // The range includes both ends, so an entry of 08 01 03 00 reads records 1, 2 and
                 // 3 of SFI 1.
                 for (int j = startingRecordNumber; j <= endingRecordNumber; j++)
                 {
-                    byte[] EMVDataObjectBytes = Read(sfi, j);
-                    if (!this._cardData.Import(EMVDataObjectBytes))
+                    byte[] record = Read(sfi, j);
+                    if (!this._cardData.Import(record))
                     {                      
                         return null;
                     }
                 }
             }            
-            return tb;
+            return responseData;
         }
         public byte[] GetChallenge()
         {
             // Le of 0 asks the card for its default challenge length.
-            CardCommandAPDU c = new CardCommandAPDU(0x00, 0x84, (byte)0, 0, 0);
-            CardResponseAPDU response = this._cardHandle.SendCommand(c);
+            CardCommandAPDU challengeCommand = new CardCommandAPDU(0x00, 0x84, 0, 0, 0);
+            CardResponseAPDU response = this._cardHandle.SendCommand(challengeCommand);
 
             // A failed challenge throws, unlike the other commands, which return null.
             if (!response.IsSuccessful)
@@ -486,28 +474,26 @@ namespace SmartCardAPI.CardModule.EMV
         {
             // A two-byte tag is split into P1 and P2. For example, 0x9F36 gives P1 0x9F and P2
             // 0x36.
-            byte b0 = (byte)((((int)dataObjectTag) & 0xff00) >> 8);
-            byte b1 = (byte)(((int)dataObjectTag) & 0x00ff);
+            byte p1 = (byte)((((int)dataObjectTag) & 0xff00) >> 8);
+            byte p2 = (byte)(((int)dataObjectTag) & 0x00ff);
 
 
-            CardCommandAPDU c = new CardCommandAPDU(0x80, 0xCA, b0, b1, 256);
-            CardResponseAPDU response = this._cardHandle.SendCommand(c);
+            CardCommandAPDU getDataCommand = new CardCommandAPDU(EMV.CLA, 0xCA, p1, p2, 256);
+            CardResponseAPDU response = this._cardHandle.SendCommand(getDataCommand);
             if (!response.IsSuccessful)
             {
                 return null;
             }
 
-            byte[] tb = response.GetData();
-            if (tb == null)
+            byte[] responseData = response.GetData();
+            if (responseData == null)
                 return null;
-            CardDataObject cdo = CardDataObject.Parse(tb);
+            CardDataObject cdo = CardDataObject.Parse(responseData);
             if (cdo == null)
             {
                 return null;
             }
-            byte[] value = null;
-
-            value = cdo.Value;
+            byte[] value = cdo.Value;
 
 
 
