@@ -50,7 +50,7 @@ namespace Galvira.SmartCard
 		/// <summary>
 		/// Invalidates the handle; called by the slot when the card goes away.
 		/// </summary>
-		internal void ed()
+		internal void Invalidate()
 		{
 			m_fValid = false;
 		}
@@ -60,7 +60,7 @@ namespace Galvira.SmartCard
 		/// </summary>
 		public void Dispose()
 		{
-			lock (CardTerminalManager.Singleton.acy)
+			lock (CardTerminalManager.Singleton.SyncRoot)
 			{
 				if (m_fValid)
 					m_aSlot.MarkReinserted();

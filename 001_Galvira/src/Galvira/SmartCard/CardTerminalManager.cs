@@ -20,7 +20,7 @@ namespace Galvira.SmartCard
 		/// <summary>
 		/// The lock every slot takes while a card is acquired, released or polled.
 		/// </summary>
-		internal readonly object acy = new object();
+		internal readonly object SyncRoot = new object();
 
 		private ArrayList m_aTerminals = new ArrayList();
 		private CardTerminalSlot[] m_vaSlots = new CardTerminalSlot[0];
@@ -109,7 +109,7 @@ namespace Galvira.SmartCard
 			m_fRunning = false;
 			m_aPollThread.Join();
 			m_aPollThread = null;
-			lock (acy)
+			lock (SyncRoot)
 			{
 				foreach (ICardTerminal aTerminal in m_aTerminals)
 				{
@@ -126,7 +126,7 @@ namespace Galvira.SmartCard
 		{
 			while (m_fRunning)
 			{
-				lock (acy)
+				lock (SyncRoot)
 				{
 					foreach (CardTerminalSlot aSlot in m_vaSlots)
 						aSlot.UpdateCardPresence();
@@ -142,25 +142,25 @@ namespace Galvira.SmartCard
 		}
 
 		/// <summary>A card was inserted into the slot.</summary>
-		internal void hi(CardTerminalSlot aSlot)
+		internal void OnCardInserted(CardTerminalSlot aSlot)
 		{
 			Raise(CardInsertedEvent, aSlot);
 		}
 
 		/// <summary>The card was removed from the slot.</summary>
-		internal void hj(CardTerminalSlot aSlot)
+		internal void OnCardRemoved(CardTerminalSlot aSlot)
 		{
 			Raise(CardRemovedEvent, aSlot);
 		}
 
 		/// <summary>The card in the slot must be removed.</summary>
-		internal void hk(CardTerminalSlot aSlot)
+		internal void OnCardRequiresRemoval(CardTerminalSlot aSlot)
 		{
 			Raise(CardRequiresRemovalEvent, aSlot);
 		}
 
 		/// <summary>The terminal of the slot is unavailable.</summary>
-		internal void hm(CardTerminalSlot aSlot)
+		internal void OnCardTerminalLost(CardTerminalSlot aSlot)
 		{
 			Raise(CardTerminalLostEvent, aSlot);
 		}

@@ -73,12 +73,12 @@ namespace Galvira.SmartCard
                         if (fCardMoved)
                         {
                             this.state= CardTerminalSlotState.RequiresRemoval;
-                            CardTerminalManager.Singleton.hk(this);
+                            CardTerminalManager.Singleton.OnCardRequiresRemoval(this);
                         }
                         else
                         {
                             this.state= CardTerminalSlotState.Inserted;
-                            CardTerminalManager.Singleton.hi(this);
+                            CardTerminalManager.Singleton.OnCardInserted(this);
                         }
                     }
                     break;
@@ -87,12 +87,12 @@ namespace Galvira.SmartCard
                     if (!fCardPresent)
                     {
                         this.state= CardTerminalSlotState.Empty;
-                        CardTerminalManager.Singleton.hj(this);
+                        CardTerminalManager.Singleton.OnCardRemoved(this);
                     }
                     else if (fCardMoved)
                     {
                         this.state= CardTerminalSlotState.RequiresRemoval;
-                        CardTerminalManager.Singleton.hk(this);
+                        CardTerminalManager.Singleton.OnCardRequiresRemoval(this);
                     }
                     break;
 
@@ -103,13 +103,13 @@ namespace Galvira.SmartCard
                     {
                         this.DisconnectCard();
                         this.state= CardTerminalSlotState.Empty;
-                        CardTerminalManager.Singleton.hj(this);
+                        CardTerminalManager.Singleton.OnCardRemoved(this);
                     }
                     else if (fCardMoved)
                     {
                         this.DisconnectCard();
                         this.state= CardTerminalSlotState.RequiresRemoval;
-                        CardTerminalManager.Singleton.hk(this);
+                        CardTerminalManager.Singleton.OnCardRequiresRemoval(this);
                     }
                     break;
 
@@ -119,24 +119,24 @@ namespace Galvira.SmartCard
                     if (!fCardPresent)
                     {
                         this.state= CardTerminalSlotState.Empty;
-                        CardTerminalManager.Singleton.hj(this);
+                        CardTerminalManager.Singleton.OnCardRemoved(this);
                     }
                     break;
 
-                // NoTerminal always falls back to Empty, so the next poll starts over. The hm call
-                // is made on every pass through this case.
+                // NoTerminal always falls back to Empty, so the next poll starts over. The
+                // OnCardTerminalLost call is made on every pass through this case.
                 case CardTerminalSlotState.NoTerminal:
                     if (this.cardHandle != null)
                     {
                         DisconnectCard();
                         this.state= CardTerminalSlotState.Empty;
-                        CardTerminalManager.Singleton.hj(this);
+                        CardTerminalManager.Singleton.OnCardRemoved(this);
                     }
                     else
                     {
                         this.state= CardTerminalSlotState.Empty;
                     }
-                    CardTerminalManager.Singleton.hm(this);
+                    CardTerminalManager.Singleton.OnCardTerminalLost(this);
                     break;
 
                 default:
@@ -189,7 +189,7 @@ namespace Galvira.SmartCard
 
             // One object owned by the manager is locked by every slot, so card acquisition is
             // serialized across all slots.
-            lock (CardTerminalManager.Singleton.acy)
+            lock (CardTerminalManager.Singleton.SyncRoot)
             {
                 // A second acquire while a card is held gets InUse rather than the existing
                 // handle.
@@ -475,7 +475,7 @@ namespace Galvira.SmartCard
         {
             if (this.cardHandle != null)
             {
-                this.cardHandle.ed();
+                this.cardHandle.Invalidate();
                 this.cardHandle= null;
             }
             try {this.cardTerminal.DisconnectCard(this.slotNumber);} catch { }
