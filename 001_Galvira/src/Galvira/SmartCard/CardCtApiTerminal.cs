@@ -50,8 +50,8 @@ public class CardCtApiTerminal
 	 */
     public CardCtApiTerminal(string sCtApiDll, int nCtApiPort)
     {
-		CardCtApiConfig sConfig = new CardCtApiConfig(sCtApiDll, nCtApiPort);
-		xintit(sConfig);
+		CardCtApiConfig aConfig = new CardCtApiConfig(sCtApiDll, nCtApiPort);
+		Init(aConfig);
 		this.m_fIsInitialised = true;
     }
 
@@ -66,32 +66,32 @@ public class CardCtApiTerminal
 	 */
     public CardCtApiTerminal(string sCtApiDll, int nCtApiPort, string sCtInitProcName, string sCtDataProcName, string sCtCloseProcName)
     {
-		CardCtApiConfig sConfig = new CardCtApiConfig(sCtApiDll, nCtApiPort);
-		sConfig.CtInitProcName = sCtInitProcName;
-		sConfig.CtDataProcName = sCtDataProcName;
-		sConfig.CtCloseProcName = sCtCloseProcName;
-		xintit(sConfig);
+		CardCtApiConfig aConfig = new CardCtApiConfig(sCtApiDll, nCtApiPort);
+		aConfig.CtInitProcName = sCtInitProcName;
+		aConfig.CtDataProcName = sCtDataProcName;
+		aConfig.CtCloseProcName = sCtCloseProcName;
+		Init(aConfig);
 		this.m_fIsInitialised = true;
     }
 
 
-	private void xintit(CardCtApiConfig sConfig)
+	private void Init(CardCtApiConfig aConfig)
 	{
-        m_aCtApiWrapper = new CtApiWrapper(sConfig.CtApiDll, sConfig.CtInitProcName, sConfig.CtDataProcName, sConfig.CtCloseProcName);
+        m_aCtApiWrapper = new CtApiWrapper(aConfig.CtApiDll, aConfig.CtInitProcName, aConfig.CtDataProcName, aConfig.CtCloseProcName);
 
 		// The internal name is built before CtInit, so it only uses the DLL's version resource and
 		// the configured port.
 		this.m_sInternalName = string.Format(ResourceStrings.zo(24878),
 			m_aCtApiWrapper.DllVersionInfo.CompanyName,
 			m_aCtApiWrapper.DllVersionInfo.ProductName,
-			sConfig.CtApiPort,
-			System.IO.Path.GetFileName(sConfig.CtApiDll),
+			aConfig.CtApiPort,
+			System.IO.Path.GetFileName(aConfig.CtApiDll),
 			m_aCtApiWrapper.DllVersionInfo.FileVersion);
 
 
 		try
 		{
-			m_aCtApiWrapper.CtInit(sConfig.CtApiCTN, sConfig.CtApiPort);
+			m_aCtApiWrapper.CtInit(aConfig.CtApiCTN, aConfig.CtApiPort);
 		}
 		catch (CtApiException ex)
 		{
@@ -126,9 +126,9 @@ public class CardCtApiTerminal
 
 		// Both queries need the terminal already initialised and reset, and they set m_nSlots,
 		// which the slot range checks and InternalIsCardPresent rely on.
-		qryout();
-		qryunits();
-		m_sPhysicalConnection = sConfig.CtApiPort.ToString();
+		ReadManufacturerInfo();
+		ReadFunctionalUnits();
+		m_sPhysicalConnection = aConfig.CtApiPort.ToString();
 	}
     #endregion
 
@@ -151,10 +151,10 @@ public class CardCtApiTerminal
     /// </summary>
     protected override void InternalInit(string sXmlConfig)
     {
-		CardCtApiConfig sConfig = new CardCtApiConfig();
-		sConfig.Load(sXmlConfig);
+		CardCtApiConfig aConfig = new CardCtApiConfig();
+		aConfig.Load(sXmlConfig);
 
-		xintit(sConfig);
+		Init(aConfig);
     }
 
     /// <summary>
@@ -175,7 +175,7 @@ public class CardCtApiTerminal
 		}
     }
 
-	private void qryout()
+	private void ReadManufacturerInfo()
 	{
 		byte[] vbResp;
 		int nSW;
@@ -223,7 +223,7 @@ public class CardCtApiTerminal
 		}
 	}
 
-	private void qryunits()
+	private void ReadFunctionalUnits()
 	{
 		byte[] vbResp;
 		int nSW;
