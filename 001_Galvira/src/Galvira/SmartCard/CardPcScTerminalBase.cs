@@ -379,7 +379,7 @@ namespace Galvira.SmartCard
 
         private CardResponseAPDU GetResponse(byte cClassByte, int iLengthLeft)
         {
-            CardCommandAPDU aGetResponseAPDU = new CardCommandAPDU(cClassByte, 0xC0, 0x00, 0x00,
+            CardCommandAPDU aGetResponseAPDU = new CardCommandAPDU(cClassByte, CardISO7816.INS_GET_RESPONSE, 0x00, 0x00,
                 iLengthLeft);
 
             return TransmitT1(aGetResponseAPDU);
@@ -426,7 +426,7 @@ namespace Galvira.SmartCard
 
         private CardResponseAPDU Envelope(byte cCLA, byte[] acData, int iOffset, int iLength)
         {
-            CardCommandAPDU aPutDataAPDU = new CardCommandAPDU(cCLA, 0xC2, 0x00, 0x00);
+            CardCommandAPDU aPutDataAPDU = new CardCommandAPDU(cCLA, CardISO7816.INS_ENVELOPE, 0x00, 0x00);
             aPutDataAPDU.SetData(acData, iOffset, iLength);
 
             return TransmitT1(aPutDataAPDU);
@@ -453,7 +453,7 @@ namespace Galvira.SmartCard
                 iRemainder -= iSegmentSize;
             }
 
-            CardCommandAPDU aGetResponseAPDU = new CardCommandAPDU(cCLA, 0xC2, 0x00, 0x00);
+            CardCommandAPDU aGetResponseAPDU = new CardCommandAPDU(cCLA, CardISO7816.INS_ENVELOPE, 0x00, 0x00);
             return TransmitT1(aGetResponseAPDU);
         }
 

@@ -45,7 +45,7 @@ namespace Galvira.SmartCard
         throw new ArgumentException();
 
       // P2 0x0C asks the card not to return file control information.
-      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, 0xA4, 0x04, 0x0C, vbApplicationID );
+      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, CardISO7816.INS_SELECT, 0x04, 0x0C, vbApplicationID );
 
       return SendCommandEx( aCommandAPDU );
     }
@@ -58,7 +58,7 @@ namespace Galvira.SmartCard
     {
       byte[] abMF = { 0x3F, 0x00 };
       // 3F00 is the file ID of the master file.
-      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, 0xA4, 0x00, 0x0C, abMF );
+      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, CardISO7816.INS_SELECT, 0x00, 0x0C, abMF );
 
       return SendCommandEx( aCommandAPDU );
     }
@@ -77,7 +77,7 @@ namespace Galvira.SmartCard
       abFileID[0] = (byte) ( ( nFileID >> 8 ) & 0xFF );
       abFileID[1] = (byte) ( nFileID & 0xFF );
 
-      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, 0xA4, 0x02, 0x0C, abFileID );
+      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, CardISO7816.INS_SELECT, 0x02, 0x0C, abFileID );
 
       return SendCommandEx( aCommandAPDU );
     }
@@ -95,7 +95,7 @@ namespace Galvira.SmartCard
       if ( nOffset < 0 || nOffset > 32767 )
         throw new ArgumentOutOfRangeException();
 
-      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, 0xB0, 
+      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, CardISO7816.INS_READ_BINARY, 
         ( byte ) ( ( nOffset >> 8 ) & 0xFF ), ( byte )( nOffset & 0xFF ), nLength );
 
       return SendCommandEx( aCommandAPDU );
@@ -115,7 +115,7 @@ namespace Galvira.SmartCard
 
       // Setting bit 7 of P1 tells the card that the low bits carry a short file identifier,
       // leaving only an 8-bit offset in P2.
-      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, 0xB0, ( byte )( 0x80 | nSFI ), ( byte )nOffset, nLength );
+      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, CardISO7816.INS_READ_BINARY, ( byte )( 0x80 | nSFI ), ( byte )nOffset, nLength );
 
       return SendCommandEx( aCommandAPDU );
     }
@@ -135,7 +135,7 @@ namespace Galvira.SmartCard
       if ( vbData.Length == 0 || vbData.Length > 256 )
         throw new ArgumentException();
 
-      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, 0xD6, 
+      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, CardISO7816.INS_UPDATE_BINARY, 
         ( byte )( ( nOffset >> 8 ) & 0xFF ), ( byte )( nOffset & 0xFF ), vbData );
 
       return SendCommandEx( aCommandAPDU );
@@ -156,7 +156,7 @@ namespace Galvira.SmartCard
       if ( vbData.Length == 0 || vbData.Length > 256 )
         throw new ArgumentException();
 
-      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, 0xD0, 
+      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, CardISO7816.INS_WRITE_BINARY, 
         ( byte )( ( nOffset >> 8 ) & 0xFF ), ( byte )( nOffset & 0xFF ), vbData );
 
       return SendCommandEx( aCommandAPDU );
@@ -172,7 +172,7 @@ namespace Galvira.SmartCard
     public CardResponseAPDU ReadRecord( byte nRecNo, byte nLength )
     {
       // P2 0x04 reads the record by the number given in P1 from the current file.
-      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, 0xB2, nRecNo, 0x04, nLength );
+      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, CardISO7816.INS_READ_RECORD, nRecNo, 0x04, nLength );
 
       return SendCommandEx( aCommandAPDU );
     }
@@ -190,7 +190,7 @@ namespace Galvira.SmartCard
       if ( vbData.Length == 0 || vbData.Length > 256 )
         throw new ArgumentException();
 
-      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, 0xDC, nRecNo, 0x04, vbData );
+      CardCommandAPDU aCommandAPDU = new CardCommandAPDU( cla, CardISO7816.INS_UPDATE_RECORD, nRecNo, 0x04, vbData );
 
       return SendCommandEx( aCommandAPDU );
     }
@@ -214,7 +214,7 @@ namespace Galvira.SmartCard
       // 61xx is returned as is.
       if ( ( aResponse.SW1 == 0x61 || aResponse.SW1 == 0x9F ) && ( aResponse.DataLength == 0 ) )
       {
-        CardCommandAPDU aGetResponseCommand = new CardCommandAPDU( cla, 0xC0, 0, 0, aResponse.SW2 );
+        CardCommandAPDU aGetResponseCommand = new CardCommandAPDU( cla, CardISO7816.INS_GET_RESPONSE, 0, 0, aResponse.SW2 );
         aResponse = SendCommand( aGetResponseCommand );
       }
       else if ( ( aResponse.SW1 == 0x6C || aResponse.SW1 == 0x67 ) && ( aResponse.SW2 != 0 ) )
