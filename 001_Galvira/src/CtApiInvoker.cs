@@ -168,8 +168,8 @@ internal sealed class CtApiInvoker
       SecurityPermission lPermission = new SecurityPermission(SecurityPermissionFlag.UnmanagedCode);
       lPermission.Assert();
       Object[] args = new Object[2];
-      args[0] = (UInt16) CTN;
-      args[1] = (UInt16) Pn;
+      args[0] = CTN;
+      args[1] = Pn;
       
       // The method is looked up by name on every call and static, so no target object is passed.
       return (SByte) mType.InvokeMember(ResourceStrings.zo(18947),
@@ -190,13 +190,13 @@ internal sealed class CtApiInvoker
       lPermission.Assert();
       Object[] args = new Object[7];
 
-      args[0] = (UInt16)   ctn;
-      args[1] = (Byte)     dad;
-      args[2] = (Byte)     sad;
-      args[3] = (UInt16)   lc;
-      args[4] =            cmd;
-      args[5] = (UInt16)   lr;
-      args[6] =            rsp;
+      args[0] = ctn;
+      args[1] = dad;
+      args[2] = sad;
+      args[3] = lc;
+      args[4] = cmd;
+      args[5] = lr;
+      args[6] = rsp;
 
       Object result = mType.InvokeMember(ResourceStrings.zo(18955),
                                          BindingFlags.Public | BindingFlags.Static | BindingFlags.InvokeMethod,
@@ -217,7 +217,7 @@ internal sealed class CtApiInvoker
    {
       SecurityPermission lPermission = new SecurityPermission(SecurityPermissionFlag.UnmanagedCode);
       lPermission.Assert();
-      Object[] args = new Object[1] { (UInt16) CTN };
+      Object[] args = new Object[1] { CTN };
       return (SByte) mType.InvokeMember(ResourceStrings.zo(18963),
                                 BindingFlags.Public | BindingFlags.Static | BindingFlags.InvokeMethod,
                                 null, null, args);

@@ -49,8 +49,7 @@ namespace Galvira.SmartCard
 		// up to 4 bytes big-endian signed integer
 		public int GetIntegerValue()
 		{
-			byte[] bb = abValue;
-			if (bb == null)
+			if (abValue == null)
 				return 0;
 			int nLength = abValue.Length;
 			if (nLength > 4)
@@ -58,7 +57,7 @@ namespace Galvira.SmartCard
 			int nResult = 0;
 			for (int ii = 0; ii < nLength; ii++) {
 				if (ii == 0)
-					nResult = (int)((sbyte)abValue[0]);
+					nResult = (sbyte)abValue[0];
 				else {
 					nResult <<= 8;
 					nResult += abValue[ii];
@@ -70,15 +69,14 @@ namespace Galvira.SmartCard
 		// 1..4 bytes little-endian bit string
 		public int GetBitStringValue()
 		{
-			byte[] bb = abValue;
-			if (bb == null)
+			if (abValue == null)
 				return 0;
 			int nLength = abValue.Length;
 			if (nLength > 4)
 				throw new FormatException();
 			int nResult = 0;
 			for (int ii = 0; ii < nLength; ii++) {
-				nResult |= ((int)abValue[ii] << (ii << 3));
+				nResult |= (abValue[ii] << (ii << 3));
 			}
 			return nResult;
 		}
@@ -187,7 +185,7 @@ namespace Galvira.SmartCard
 						// between objects but never begin a tag.
 						if (bb == 0x00 || bb == 0xFF)  // skip padding
 							break;
-						nTag = (int)bb;
+						nTag = bb;
 						if (nEncoding == CardDataObjectEncoding.Simple)
 							nState = ParseState.LengthStart;
 						else {
@@ -210,7 +208,7 @@ namespace Galvira.SmartCard
 							throw new FormatException(ResourceStrings.zo(24580));
 						// Tag bytes build up big-endian, e.g. 1F 81 05 gives 0x1F8105.
 						nTag <<= 8;
-						nTag += (int)bb;
+						nTag += bb;
 						if ((bb & 0x80) == 0)
 							nState = ParseState.LengthStart;
 						else {
@@ -229,7 +227,7 @@ namespace Galvira.SmartCard
 								nState = ParseState.LengthBytes;
 							}
 							else {
-								nVLen = (int)bb;
+								nVLen = bb;
 								nState = ParseState.Content;
 							}
 						}
@@ -254,7 +252,7 @@ namespace Galvira.SmartCard
 						break;
 					case ParseState.LengthBytes:
 						nVLen <<= 8;
-						nVLen += (int)bb;
+						nVLen += bb;
 						nCL--;
 						if (nCL == 0)
 							nState = ParseState.Content;
@@ -431,10 +429,8 @@ namespace Galvira.SmartCard
 		{
 			StringBuilder vb = new StringBuilder();
 
-			int nTag = this.tTag;
-
 			// Tags of 256 and up are shown as a word, smaller tags as a byte.
-			if (nTag >= 256) {
+			if (this.tTag >= 256) {
 				vb.Append(CardHex.FromWord(this.tTag));
 			}
 			else {

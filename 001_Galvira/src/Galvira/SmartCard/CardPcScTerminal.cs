@@ -243,7 +243,7 @@ namespace Galvira.SmartCard
                 m_sProductSerialNumber = aCardComm.VendorIFDSerialNo;
                 LogHelper.WriteLine("CardPCSCTerminal::readProperties()     Product.SerialNumber = " + m_sProductSerialNumber);
 
-                m_sProductAdditionalInfo = "Reader address 0x" + "unknown"; ;
+                m_sProductAdditionalInfo = "Reader address 0x" + "unknown";
                 LogHelper.WriteLine(m_sProductAdditionalInfo);
 
                 // The driver supports USB or serial readers
@@ -720,28 +720,21 @@ namespace Galvira.SmartCard
         ///
         private static bool IsWinXpOrLater()
         {
-            bool fIsWinNTorLater = true;
+            bool fIsWinXpOrLater = true;
             Microsoft.Win32.RegistryKey aRegistryKey = null;
 
             try
             {
 
-                Microsoft.Win32.RegistryKey aRegistryParentKey =
+                aRegistryKey =
                     Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Windows");
-
-                if (aRegistryParentKey != null)
-                {
-                    // The parent key is used directly, so the key closed in finally is the same
-                    // handle that OpenSubKey returned.
-                    aRegistryKey = aRegistryParentKey;
-                }
 
                 if (aRegistryKey != null)
                 {
                     // The result is true only when CSDVersion is exactly "Service Pack 1". A
                     // missing key leaves the default of true, and any exception is swallowed and
                     // also returns true.
-                    fIsWinNTorLater = ((string)aRegistryKey.GetValue("CSDVersion") == "Service Pack 1");
+                    fIsWinXpOrLater = ((string)aRegistryKey.GetValue("CSDVersion") == "Service Pack 1");
                 }
             }
             catch
@@ -754,7 +747,7 @@ namespace Galvira.SmartCard
                     aRegistryKey.Close();
                 }
             }
-            return fIsWinNTorLater;
+            return fIsWinXpOrLater;
         }
     }
 }

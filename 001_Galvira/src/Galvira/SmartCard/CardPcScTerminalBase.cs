@@ -479,9 +479,7 @@ namespace Galvira.SmartCard
         //--------------------------------------------------------------------------
         private CardResponseAPDU TransmitT0Case4S(CardCommandAPDU aCommandAPDU)
         {
-            // aFirstCommandAPDU is the caller's command, so ResendWithLength truncates to its Le.
             CardCommandAPDU aNewCommandAPDU = (CardCommandAPDU) aCommandAPDU.Clone();
-            CardCommandAPDU aFirstCommandAPDU = aCommandAPDU;
 
             // Case 4 goes out with Le cleared, so the card returns only a status. The data is then
             // fetched with a separate GET RESPONSE.
@@ -495,14 +493,15 @@ namespace Galvira.SmartCard
             {
                 aResponseAPDU = GetResponse(aCommandAPDU.CLA, aCommandAPDU.Le);
 
+                // The resend goes out with the caller's command, so it is truncated to its Le.
                 if (aResponseAPDU.SW1 == 0x6C)
-                    aResponseAPDU = ResendWithLength(aFirstCommandAPDU, aResponseAPDU.SW2);
+                    aResponseAPDU = ResendWithLength(aCommandAPDU, aResponseAPDU.SW2);
             }
 
             else if (aResponseAPDU.SW1 == 0x61 && aResponseAPDU.DataLength == 0)
             {
                 // The T0 reports how many bytes are expected to be received via GET RESPONSE.
-                aResponseAPDU = GetResponse(0, Math.Min((int) aResponseAPDU.SW2, aCommandAPDU.Le));
+                aResponseAPDU = GetResponse(0, Math.Min(aResponseAPDU.SW2, aCommandAPDU.Le));
             }
 
             return aResponseAPDU;
@@ -549,8 +548,7 @@ namespace Galvira.SmartCard
         //--------------------------------------------------------------------------
         private CardResponseAPDU TransmitT0Case3E(CardCommandAPDU aCommandAPDU)
         {
-            byte[] acData;
-            acData = aCommandAPDU.GenerateBytes();
+            byte[] acData = aCommandAPDU.GenerateBytes();
 
             return EnvelopeAll(aCommandAPDU.CLA, acData);
         }

@@ -26,7 +26,7 @@ namespace Galvira.SmartCard
         /// This starts at 0xFFFF, so an instance whose ATR was rejected reports the same identifier
         /// as a card that declares 0xFFFF itself.
         /// </summary>
-        private int m_nCardIdentifier = Galvira.SmartCard.PCSC_PART3.KEY_NUMBER_INVALID;
+        private int m_nCardIdentifier = PCSC_PART3.KEY_NUMBER_INVALID;
         private byte m_nCardStandard;
 
         private const int ATR_RID_BYTE_INDEX = 7;
@@ -57,7 +57,7 @@ namespace Galvira.SmartCard
             // The five RID bytes must sit at offsets 7 to 11. With a 20 byte ATR this leaves the
             // standard at 12 and the identifier at 13 and 14, so the later index reads cannot run
             // past the end.
-            if( !CardHex.IsEqual( PCSC_PART3.RID, 0, atr, ATR_RID_BYTE_INDEX, Galvira.SmartCard.PCSC_PART3.RID.Length ) )
+            if( !CardHex.IsEqual( PCSC_PART3.RID, 0, atr, ATR_RID_BYTE_INDEX, PCSC_PART3.RID.Length ) )
             {
 				m_fIsValid = false;
 				return;
@@ -65,9 +65,6 @@ namespace Galvira.SmartCard
 
 			// Looks to be a valid PCSC3 PICC
 			m_fIsValid = true;
-
-			// Resize the array to contain the ATR prefix or the complete ATR
-			System.Array.Resize( ref m_vbATR, atr.Length );
 
             // Copy and interpret
             m_vbATR = atr;		

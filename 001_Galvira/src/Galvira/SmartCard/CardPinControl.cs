@@ -439,7 +439,7 @@ namespace Galvira.SmartCard
 
       // VERIFY command for smart card terminal
       CardCommandAPDU aCommand = new CardCommandAPDU( 
-        (byte) 0x20, 0x18, (byte)( nSlot + 1 ), 0, aDOL.Generate( CardDataObjectEncoding.BER ) );
+        0x20, 0x18, (byte)( nSlot + 1 ), 0, aDOL.Generate( CardDataObjectEncoding.BER ) );
 
       return aCommand;
     }

@@ -124,14 +124,14 @@ namespace Galvira.SmartCard.CtApi {
     }
 
     /**
-     * ERWEITERT: Frees the native CT-API driver used by this wrapper.
+     * Frees the native CT-API driver used by this wrapper.
      */
     ~CtApiWrapper() {
       CtApiFreeDriver(false);
     }
 
     /**
-     * ERWEITERT: Frees the native CT-API driver used by this wrapper.
+     * Frees the native CT-API driver used by this wrapper.
      */
     public void Dispose() {
       CtApiFreeDriver(true);

@@ -137,7 +137,7 @@ namespace Galvira.SmartCard.PcSc
 		/// <param name="bDisposing">
 		/// True if called from Dispose, false if called from the finalizer.
 		/// </param>
-		[System.Security.SecuritySafeCritical]  // auto-generated
+		[System.Security.SecuritySafeCritical]
 		private void Dispose(bool bDisposing)
 		{
 			if (bDisposed)
@@ -272,7 +272,7 @@ namespace Galvira.SmartCard.PcSc
 		/// <returns>
 		/// True if the connection was established, otherwise false.
 		/// </returns>
-		[System.Security.SecuritySafeCritical]  // auto-generated
+		[System.Security.SecuritySafeCritical]
 		public bool Connect(string sReader, SCardAccessMode nAccessMode,
 			SCardProtocolIdentifiers nPreferredProtocols)
 		{
@@ -289,10 +289,8 @@ namespace Galvira.SmartCard.PcSc
 			SecurityPermission anUnmanagedCodePermission = new
 				SecurityPermission(SecurityPermissionFlag.UnmanagedCode);
 			anUnmanagedCodePermission.Assert();
-			uint nAM = (uint) nAccessMode;
-			uint nPP = (uint) nPreferredProtocols;
 			uint nReturnCode = NativeMethods.SCardConnect(aResourceManager.Context, sReader,
-				nAM, nPP, out nCardHandle, out nActiveProtocol);
+				(uint) nAccessMode, (uint) nPreferredProtocols, out nCardHandle, out nActiveProtocol);
 			// The handle and protocol are written by SCardConnect even on failure; the reader name
 			// is recorded only on success.
 			if (nReturnCode == 0)
@@ -344,7 +342,7 @@ namespace Galvira.SmartCard.PcSc
 		/// <returns>
 		/// True if the reconnecting was successfull, otherwise false.
 		/// </returns>
-		[System.Security.SecuritySafeCritical]  // auto-generated
+		[System.Security.SecuritySafeCritical]
 		public bool Reconnect(SCardAccessMode nAccessMode,
 			SCardProtocolIdentifiers nPreferredProtocols,
 			SCardDisposition nInitialization)
@@ -391,7 +389,7 @@ namespace Galvira.SmartCard.PcSc
 		/// Specifies what should be done with the smart card when the
 		/// connection is closed.
 		/// </param>
-		[System.Security.SecuritySafeCritical]  // auto-generated
+		[System.Security.SecuritySafeCritical]
 		public void Disconnect(SCardDisposition nDisposition)
 		{
 			if (bDisposed)
@@ -428,8 +426,7 @@ namespace Galvira.SmartCard.PcSc
 		/// </returns>
 		public SCardReaderState Status()
 		{
-			// The allocated array is thrown away, because the out parameter overwrites it.
-			byte[] vbDiscard = new byte[33];
+			byte[] vbDiscard;
 			return Status(out vbDiscard);
 		}
 
@@ -443,7 +440,7 @@ namespace Galvira.SmartCard.PcSc
 		/// The state of the card reader reader when the status was
 		/// retrieved.
 		/// </returns>
-		[System.Security.SecuritySafeCritical]  // auto-generated
+		[System.Security.SecuritySafeCritical]
 		public SCardReaderState Status(out byte[] vbATR)
 		{
 			if (bDisposed)
@@ -480,7 +477,7 @@ namespace Galvira.SmartCard.PcSc
 		/// <summary>
 		/// Establishes exclusive access to the smart card.
 		/// </summary>
-		[System.Security.SecuritySafeCritical]  // auto-generated
+		[System.Security.SecuritySafeCritical]
 		public void BeginTransaction()
 		{
 			if (bDisposed)
@@ -506,7 +503,7 @@ namespace Galvira.SmartCard.PcSc
 		/// Specifies what should be done with the smart card when the transaction
 		/// is concluded.
 		/// </param>
-		[System.Security.SecuritySafeCritical]  // auto-generated
+		[System.Security.SecuritySafeCritical]
 		public void EndTransaction(SCardDisposition nDisposition)
 		{
 			if (bDisposed)
@@ -539,7 +536,7 @@ namespace Galvira.SmartCard.PcSc
 		/// <param name="vbRecvBuffer">
 		/// The answer received from the card.
 		/// </param>
-		[System.Security.SecuritySafeCritical]  // auto-generated
+		[System.Security.SecuritySafeCritical]
 		public void Transmit(byte[] vbSendBuffer, out byte[] vbRecvBuffer)
 		{
 			if (bDisposed)
@@ -602,7 +599,7 @@ namespace Galvira.SmartCard.PcSc
 		/// A buffer that receives the operation's output data, or null if
 		/// no data was returned.
 		/// </param>
-		[System.Security.SecuritySafeCritical]  // auto-generated
+		[System.Security.SecuritySafeCritical]
 		public void Control(int nControlCode,
 			byte[] vbInBuffer, out byte[] vbOutBuffer)
 		{
@@ -654,7 +651,7 @@ namespace Galvira.SmartCard.PcSc
 		/// <returns>
 		/// True if the attribute or property is available, otherwise false.
 		/// </returns>
-		[System.Security.SecuritySafeCritical]  // auto-generated
+		[System.Security.SecuritySafeCritical]
 		public bool GetReaderCapabilities(SCardReaderCapability nTag, out byte[] vbValue)
 		{
 			if (bDisposed)
@@ -775,7 +772,7 @@ namespace Galvira.SmartCard.PcSc
 		/// <returns>
 		/// True if the attribute or property could be set, otherwise false.
 		/// </returns>
-		[System.Security.SecuritySafeCritical]  // auto-generated
+		[System.Security.SecuritySafeCritical]
 		public bool SetReaderCapabilities(SCardReaderCapability nTag, byte[] vbValue)
 		{
 			if (bDisposed)
@@ -1359,10 +1356,8 @@ namespace Galvira.SmartCard.PcSc
 			if (nFeatureModifyPinFinish == 0)
 				throw new NotSupportedException(ExceptionMessage.sModifyPinFinishNotSupported);
 
-			int nControlCode = nFeatureModifyPinFinish;
-			byte[] vbInBuffer = null;
 			byte[] vbOutBuffer;
-			Control(nControlCode, vbInBuffer, out vbOutBuffer);
+			Control(nFeatureModifyPinFinish, null, out vbOutBuffer);
 			bVerifyModifyStarted = false;
 			if (vbOutBuffer == null || vbOutBuffer.Length != 2)
 				return 0x6B80;

@@ -86,7 +86,7 @@ namespace Galvira.SmartCard.PcSc
 					default:
 						// OR-ing 0x80070000 makes the Win32 code a failure HRESULT, so 5 becomes
 						// 0x80070005. The next throw applies only if no exception was raised here.
-						Marshal.ThrowExceptionForHR(unchecked((int)nErrorCode | unchecked((int)0x80070000)));		// HRESULT_FROM_WIN32
+						Marshal.ThrowExceptionForHR(unchecked((int)nErrorCode | (int)0x80070000));		// HRESULT_FROM_WIN32
 						throw new ExternalException(ResourceStrings.API_CallFailed, unchecked((int)nErrorCode));
 				}
 

@@ -59,7 +59,7 @@ namespace Galvira.SmartCard.PcSc
 		/// </summary>
 		internal byte GetPinFormatByte()
 		{
-			byte bUpdatePinLengthField;
+			byte bFormatString;
 
 			if ((PINBitOffset & 0x7) == 0)
 			{
@@ -68,7 +68,7 @@ namespace Galvira.SmartCard.PcSc
 				if (nByteOffset > 0x0F)
 					throw new NotSupportedException(ResourceStrings.SCardPin_InvalidBlockLength);	// must fit into 4 bits
 
-				bUpdatePinLengthField = (byte)(0x80 + (nByteOffset << 3));
+				bFormatString = (byte)(0x80 + (nByteOffset << 3));
 			}
 			else
 			{
@@ -77,22 +77,22 @@ namespace Galvira.SmartCard.PcSc
 					throw new NotSupportedException(ResourceStrings.SCardPin_InvalidBlockLength);	// must fit into 4 bits
 
 				// Bit 7 stays clear to mark bit units; an offset of 3 gives 0x18.
-				bUpdatePinLengthField = (byte)(PINBitOffset << 3);
+				bFormatString = (byte)(PINBitOffset << 3);
 			}
 
 			// PIN justification
 			if ((this.Attributes & SCardPinAttributes.RightJustified) != 0)
-				bUpdatePinLengthField |= (byte)0x04;
+				bFormatString |= 0x04;
 
 			// PIN data format
 			if ((this.Attributes & SCardPinAttributes.BCD) != 0)
-				bUpdatePinLengthField |= (byte)0x01;
+				bFormatString |= 0x01;
 			else if ((this.Attributes & SCardPinAttributes.Ascii) != 0)
-				bUpdatePinLengthField |= (byte)0x02;
+				bFormatString |= 0x02;
 			else
 				throw new NotSupportedException(ResourceStrings.SCardPin_InvalidDataFormat);
 
-			return bUpdatePinLengthField;
+			return bFormatString;
 		}
 
 
