@@ -53,11 +53,11 @@ namespace Galvira.SmartCard.SyncApi
 		protected override CardResponseAPDU InternalSendCommand(int nSlot, CardCommandAPDU aCommand)
 		{
 			// Never reaches a card; the reply depends only on whether the command is extended.
-			return Apdu(aCommand); // also checks the aCommand.IsExtended
+			return ErrorResponse(aCommand); // also checks the aCommand.IsExtended
 
 		}
 		
-		private CardResponseAPDU Apdu(CardCommandAPDU aCommand)
+		private CardResponseAPDU ErrorResponse(CardCommandAPDU aCommand)
 		{
 			// Ordinary commands get 0x6D00, instruction not supported; extended-length ones get
 			// 0x6700, wrong length.
